@@ -1,0 +1,105 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Jalrinix.AbpExtensions.ErrorCodes;
+using Microsoft.AspNetCore.Authorization;
+using Volo.Abp;
+using Volo.Abp.Application.Dtos;
+using Volo.Abp.Domain.Repositories;
+
+namespace Jalrizo.Esc.Push;
+
+/// <summary>
+/// Manages push targets. Repository2 holds push records and is used only to block deleting targets
+/// that are already in use.
+/// </summary>
+public class EventPushItemAppService : EscAppService, IEventPushItemAppService
+{
+    protected IEventPushItemRepository Repository { get; set; }
+    
+    protected IEventPushRecordRepository Repository2 { get; set; }
+
+    public EventPushItemAppService(IEventPushItemRepository eventPushItemRepository,
+        IEventPushRecordRepository eventPushRecordRepository)
+    {
+        Repository = eventPushItemRepository;
+        Repository2 = eventPushRecordRepository;
+    }
+
+    [Authorize(EscPermissions.EventPushItem.Creation)]
+    public async Task<EventPushItemDto> CreateAsync(CreateEventPushItemDto input)
+    {
+        // Name, Domain and Api are required. ApiKey may be empty.
+        Check.NotNullOrEmpty(input.Name, nameof(input.Name));
+        Check.NotNullOrEmpty(input.Domain, nameof(input.Domain));
+        Check.NotNullOrEmpty(input.Api, nameof(input.Api));
+        
+        // Names must be unique. The lookup goes through Repository.FindAsync by name, and an
+        // existing name raises EventPushItemExist.
+        var eventPushItem =
+            await Repository.FindAsync(input.Name);
+        if (eventPushItem != null)
+        {
+            throw new JalrizoUserFriendlyException(ErrorDescriber.EventPushItemExist);
+        }
+
+        var tmp =
+            new EventPushItem(GuidGenerator.Create(), input.Name, input.Domain, input.Api, input.ApiKey, CurrentTenant.Id);
+        var result =
+            await Repository.InsertAsync(tmp, true);
+
+        return ObjectMapper.Map<EventPushItem, EventPushItemDto>(result);
+    }
+
+    /// <summary>
+    /// A target that already has push records is kept, and the call returns without an error, so
+    /// the caller cannot tell whether the delete happened.
+    /// </summary>
+    [Authorize(EscPermissions.EventPushItem.Delete)]
+    public async Task DeleteAsync(Guid id)
+    {
+        if (await Repository2.UsedWithItemAsync(id)==false)
+        {
+            await Repository.DeleteAsync(id);
+        }
+    }
+
+    public async Task<EventPushItemDto> GetAsync(Guid id)
+    {
+        var tmp =
+            await Repository.GetAsync(id);
+        return ObjectMapper.Map<EventPushItem, EventPushItemDto>(tmp);
+    }
+
+    public async Task<PagedResultDto<EventPushItemDto>> GetListAsync(GetEventPushItemInput input)
+    {
+        var list =
+            await Repository
+                .GetListAsync(input.Filter, input.SkipCount, input.MaxResultCount);
+        var totalCount =
+            await Repository.GetCountAsync(input.Filter);
+        return new PagedResultDto<EventPushItemDto>(totalCount,
+            list.Select(x => ObjectMapper.Map<EventPushItem, EventPushItemDto>(x)).ToList());
+    }
+
+    [Authorize(EscPermissions.EventPushItem.Edit)]
+    public async Task<EventPushItemDto> UpdateAsync(Guid id, UpdateEventPushItemDto input)
+    {
+        var entity =
+            await Repository.GetAsync(id);
+        // Unlike create, update does not check input fields or name uniqueness.
+        entity.Update(id, input.Name, input.Domain, input.Api, input.ApiKey, input.Enabled);
+        await Repository.UpdateAsync(entity);
+        return ObjectMapper.Map<EventPushItem, EventPushItemDto>(entity);
+    }
+
+    /// <summary>
+    /// Returns the mapping of a null lookup when no target has this name.
+    /// </summary>
+    public async Task<EventPushItemDto> FindByNameAsync(string name)
+    {
+        var tmp =
+            await Repository.FindAsync(name);
+        return ObjectMapper.Map<EventPushItem, EventPushItemDto>(tmp);
+    }
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Linq.Expressions;
+using Jalrizo.Esc.Eventing;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.Extensions.Logging;
+using System.Threading.Tasks;
+using AutoMapper;
+using DataPipeline.Application.Contracts.OrgaizationUnits;
+using Hd.Replying.Application.Contracts.Replyings;
+using Hd.Todo.Application.Contracts;
+using Hd.EquipmentManagement.Application.Contracts.Equipments;
+using Hd.Coder.Application.Contracts;
+using Hd.AbpFlowable.Domain.Shared.Flowable;
+using Volo.Abp.EventBus.Distributed;
+using Volo.Abp.Guids;
+using Hd.Replying.Domain.Shared.Replying;
+using Hd.Replying.Domain.Shared.Replying;
+using Hd.Replying.Domain.Shared.Replying;
+using Hd.Replying.Domain.Shared.Replying;
+using Hd.Replying.Domain.Shared.Replying;
+using Hd.Replying.Domain.Shared.Replying;
+using Hd.Replying.Domain.Shared.Replying;
+using Hd.Replying.Domain.Shared.Replying;
+using Hd.Replying.Domain.Shared.Replying;
+using Hd.Replying.Domain.Shared.Replying;
+using Hd.Coder.Domain.Shared.Basic;
+using Hd.Coder.Domain.Shared.Basic;
+using Hd.Coder.Domain.Shared.Basic;
+using Hd.AbpFlowable.Domain.Shared.Flowable;
+using Volo.Abp.Application.Services;
+using AutoMapper;
+using Volo.Abp.Caching;
+using Volo.Abp.Uow;
+
+#pragma warning disable CS8601
+#pragma warning disable CS8618
+#pragma warning disable CS8625
+#pragma warning disable CS8600
+#pragma warning disable CS8632
+
+#nullable disable
+namespace Jalrizo.Esc.Sources;
+
+public class EventSourceLookupAppService : EscAppService, IEventSourceLookupAppService
+{
+    private readonly IEventSourceManager _eventSourceManager;
+    private readonly IEventSourceRepository _eventSourceRepository;
+
+    public EventSourceLookupAppService(IEventSourceManager eventSourceManager, IEventSourceRepository eventSourceRepository)
+    {
+        _eventSourceManager = eventSourceManager;
+        _eventSourceRepository = eventSourceRepository;
+    }
+
+    [Authorize]
+    public async Task<string> GetTokenByNameAsync(string name)
+    {
+        var dto = await _eventSourceRepository.FindByDisplayAsync(name);
+        return dto?.Key;
+    }
+    [UnitOfWork]
+    public async Task<EventSourceDto> GetWithKeyAsync(string key)
+    {
+        var dto = await _eventSourceManager.FindByKeyAsync(key);
+        return ObjectMapper.Map<EventSource, EventSourceDto>(dto);
+    }
+}

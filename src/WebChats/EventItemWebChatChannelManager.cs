@@ -1,0 +1,93 @@
+using Microsoft.Extensions.Logging;
+using Hd.WebChat;
+using Jalrizo.Esc.Eventing;
+using Volo.Abp.BackgroundJobs;
+using Volo.Abp.DependencyInjection;
+using Volo.Abp.MultiTenancy;
+using Volo.Abp.Uow;
+namespace Jalrizo.Esc.WebChats;
+
+public class EventItemWebChatChannelManager: 
+    AsyncBackgroundJob<EventItemWebChatChannelBackgroundArgs>,
+    ITransientDependency
+{
+    public ICurrentTenant CurrentTenant { get; set; }
+
+    protected Hd.WebChat.Chat.IChatChannelAppService ChatChannelAppService { get; }
+    protected DataPipeline.Application.Contracts.OrgaizationUnits.IHdOrganizationUnitLookupAppService OrganizationUnitLookupAppService { get; }
+    private readonly IEventItemManager _eventItemManager;
+
+    public EventItemWebChatChannelManager(
+        Hd.WebChat.Chat.IChatChannelAppService chatChannelAppService, 
+        DataPipeline.Application.Contracts.OrgaizationUnits.IHdOrganizationUnitLookupAppService organizationUnitLookupAppService,
+        IEventItemManager eventItemManager)
+    {
+        ChatChannelAppService = chatChannelAppService;
+        OrganizationUnitLookupAppService = organizationUnitLookupAppService;
+        _eventItemManager = eventItemManager;
+    }
+
+    [UnitOfWork]
+    public override async Task ExecuteAsync(EventItemWebChatChannelBackgroundArgs args)
+    {
+        try
+        {
+            // Tenant scope is switched first so that the event lookup and member queries read the
+            // tenant from the args.
+            using (CurrentTenant.Change(args.TenantId))
+            {
+                var eventItem = await _eventItemManager.FindByIdAsync(args.EventItemId);
+                // The event may have been deleted before the job ran; the job then ends without
+                // error.
+                if (eventItem is null)
+                {
+                    return;
+                }
+
+                var users = new List<DataPipeline.Application.Contracts.OrgaizationUnits.HdIdentityUserDto>();
+                foreach (var organizationUnitId in args.OrganizationUnits)
+                {
+                    // At most 999 members are fetched per unit. Members of larger units are left
+                    // out.
+                    var members = await OrganizationUnitLookupAppService.GetMembersAsync(organizationUnitId, new DataPipeline.Application.Contracts.OrgaizationUnits.HdGetIdentityUsersInput
+                    {
+                        MaxResultCount = 999,
+                    });
+                    users.AddRange(members.Items);
+                }
+
+                // An empty ChannelId means no room exists yet. Storing the new id on the event
+                // lets later runs join instead of creating again.
+                if (args.ChannelId.IsNullOrEmpty())
+                {
+                    var result = await ChatChannelAppService.CreateAsync(new Hd.WebChat.Chat.CreateChannelDto
+                    {
+                        Name = args.EventItemId.ToString(),
+                        Description = "事件中心事件讨论组",
+                        UserCountLimit = 0,
+                        InitUsers = args.OrganizationUnits,
+                    });
+                    // The channel is named after the event id, and the stored id is the channel's
+                    // own id.
+                    eventItem.SetDiscussChannelId(result.Id.ToString());
+                    await _eventItemManager.UpdateAsync(eventItem);
+                }
+                else
+                {
+                    // Guid.Parse throws on a malformed ChannelId, and that exception is caught
+                    // below.
+                    await ChatChannelAppService.JoinAsync(Guid.Parse(args.ChannelId), new Hd.WebChat.Users.UserListDto
+                    {
+                        UserIds = args.OrganizationUnits,
+                    });
+                }
+            }
+        }
+        catch (Exception e)
+        {
+            // Every failure ends here and is only logged, so the background job finishes without
+            // rethrowing.
+            Logger.LogDebug("创建事件讨论组报错！", e);
+        }
+    }
+}
