@@ -1,5 +1,6 @@
 using AutoMapper;
 using Jalrizo.Esc.Eventing;
+using Jalrizo.Esc.Eventing.ETOs;
 using Jalrizo.Esc.Push;
 using Jalrizo.Esc.Sources;
 using Jalrizo.Esc.Standards;

@@ -6,10 +6,12 @@ using Hd.EquipmentManagement;
 using Hd.Replying;
 using Hd.Todo;
 using Jalrizo.Esc.Sdk.Contracts;
+using Jalrizo.Esc.Sources;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Application;
 using Volo.Abp.AutoMapper;
+using Volo.Abp.BackgroundWorkers;
 using Volo.Abp.Modularity;
 using Volo.Abp.SettingManagement;
 
@@ -46,5 +48,10 @@ public class EscApplicationModule : AbpModule
         // This registration supplies the workflow-backed implementation for
         // IEventItemCloseService.
         context.Services.AddTransient<IEventItemCloseService, EventItemCloseServiceWithWorkflow>();
+    }
+
+    public override async Task OnApplicationInitializationAsync(ApplicationInitializationContext context)
+    {
+        await context.AddBackgroundWorkerAsync<EventSourceOnlineStateWorker>();
     }
 }

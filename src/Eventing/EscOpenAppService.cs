@@ -1,4 +1,3 @@
-using Jalrizo.Esc.Entities;
 using Microsoft.Extensions;
 using Microsoft.Extensions.Logging;
 using System;

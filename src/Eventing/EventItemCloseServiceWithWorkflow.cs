@@ -1,10 +1,8 @@
 using System;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using Jalrinix.Replying.Domain.Shared;
 using Jalrizo.Esc;
 using Jalrizo.Esc.Eventing;
-using Jalrizo.Esc.Events;
 using Jalrizo.Esc.Settings;
 using Jalrizo.Esc.Localization;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,9 +11,8 @@ using Microsoft.Extensions.Logging;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.SettingManagement;
 using Volo.Abp.Timing;
-using Jalrinix.AbpFlowable.Flowables;
-using Jalrinix.Coder.Application.Contracts.Activities;
-using Jalrinix.AbpFlowable.ProcessInstances.Dtos;
+using Hd.AbpFlowable.Flowables;
+using Hd.AbpFlowable.ProcessInstances.Dtos;
 
 namespace Jalrizo.Esc.Eventing
 {
@@ -41,7 +38,7 @@ namespace Jalrizo.Esc.Eventing
         {
             try
             {
-                var result = await _remoteProcessInstanceManager.StartProcessAsync(new Jalrinix.AbpFlowable.ProcessInstances.Dtos.StartProcessInstanceDto
+                var result = await _remoteProcessInstanceManager.StartProcessAsync(new Hd.AbpFlowable.ProcessInstances.Dtos.StartProcessInstanceDto
                 {
                     BusinessKey = entity.Id.ToString(),
                     Name = $"事件【{entity.Title}】审批",
@@ -52,7 +49,7 @@ namespace Jalrizo.Esc.Eventing
                     BusinessType = "flowable.esc.audit"
                 });
 
-                entity.SetStatus(EventStatus.discussion);
+                entity.SetStatus(EventStatus.Discussion);
                 entity.SetCurrentAuditInstanceId(result.ProcessInstanceId);
 
                 var record = new CreateEventRecordDto
@@ -76,7 +73,7 @@ namespace Jalrizo.Esc.Eventing
             {
                 Logger.LogError("事件发起审批失败！");
                 Logger.LogException(e);
-                entity.SetStatus(EventStatus.closed);
+                entity.SetStatus(EventStatus.Closed);
 
             }
         }

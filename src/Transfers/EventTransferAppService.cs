@@ -6,8 +6,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using AutoMapper;
-using Jalrizo.Esc.Organization.Standards;
-using Jalrizo.Esc.SyncData;
 using Hd.AbpExtensions.ErrorCodes;
 using Hd.AbpExtensions.Enums;
 using Volo.Abp;
@@ -17,8 +15,8 @@ using Volo.Abp.AutoMapper;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.EventBus;
 using Volo.Abp.EventBus.Distributed;
-using Hd.Replying.Application.Contracts.Replyings;
 using Jalrizo.Esc.Eventing;
+using Jalrizo.Esc.Eventing.ETOs;
 
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
@@ -26,23 +24,7 @@ using Volo.Abp.Users;
 using Volo.Abp.Uow;
 
 using DataPipeline.Application.Contracts.OrgaizationUnits;
-using Hd.Todo.Application.Contracts;
-using Hd.EquipmentManagement.Application.Contracts.Equipments;
-using Hd.Coder.Application.Contracts;
 using Volo.Abp.Guids;
-using Hd.Replying.Domain.Shared.Replying;
-using Hd.Replying.Domain.Shared.Replying;
-using Hd.Replying.Domain.Shared.Replying;
-using Hd.Replying.Domain.Shared.Replying;
-using Hd.Replying.Domain.Shared.Replying;
-using Hd.Replying.Domain.Shared.Replying;
-using Hd.Replying.Domain.Shared.Replying;
-using Hd.Replying.Domain.Shared.Replying;
-using Hd.Replying.Domain.Shared.Replying;
-using Hd.Replying.Domain.Shared.Replying;
-using Hd.Coder.Domain.Shared.Basic;
-using Hd.Coder.Domain.Shared.Basic;
-using Hd.Coder.Domain.Shared.Basic;
 #pragma warning disable CS8601
 #pragma warning disable CS8618
 #pragma warning disable CS8625
@@ -88,7 +70,7 @@ public class EventTransferAppService : EscAppService,
         {
             throw new UserFriendlyException(L["Error:EventNotExist"]);
         }
-        if (eventItem.Status != EventStatus.Waiting && eventItem.Status != EventStatus.Handling)
+        if (eventItem.Status != EventStatus.Untreated && eventItem.Status != EventStatus.Processing)
         {
             throw new JalrizoUserFriendlyException(ErrorDescriber.NotAllowedOperate);
         }
@@ -110,7 +92,7 @@ public class EventTransferAppService : EscAppService,
         }
 
         eventItem.TransferTime = DateTime.Now;
-        eventItem.SetStatus(EventStatus.Handling);
+        eventItem.SetStatus(EventStatus.Processing);
         eventItem.Description = !input.Description.IsNullOrWhiteSpace() ? input.Description : eventItem.Description;
         await _eventItemManager.UpdateAsync(eventItem);
         await _eventItemManager.SetLabelsAsync(eventItem, input.Labels.ToArray());

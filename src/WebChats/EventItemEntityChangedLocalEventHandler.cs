@@ -1,4 +1,5 @@
 using Jalrizo.Esc.Eventing;
+using Jalrizo.Esc.Settings;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Entities.Events;
@@ -25,6 +26,8 @@ public class EventItemEntityChangedLocalEventHandler:
         var organizationUnites = eventItem.OrganizationUnits.Select(x => x.OrganizationUnitId).ToList();
         // The duty unit is appended after the related units, so it can appear twice.
         organizationUnites.Add(eventItem.DutyOrganizationUnitId);
+        await EnqueueChannelJobAsync(eventItem, organizationUnites);
+        await _backgroundJobManager.EnqueueAsync(new EventItemSettingsBackgroundJobArgs { EventItemId = eventItem.Id, TenantId = eventItem.TenantId });
     }
 
     public async Task HandleEventAsync(EntityUpdatedEventData<EventItem> eventData)
@@ -35,6 +38,15 @@ public class EventItemEntityChangedLocalEventHandler:
         {
             var organizationUnites = eventItem.OrganizationUnits.Select(x => x.OrganizationUnitId).ToList();
             organizationUnites.Add(eventItem.DutyOrganizationUnitId);
+            await EnqueueChannelJobAsync(eventItem, organizationUnites);
         }
+    }
+
+    private Task EnqueueChannelJobAsync(EventItem eventItem, List<Guid> organizationUnits)
+    {
+        return _backgroundJobManager.EnqueueAsync(new EventItemWebChatChannelBackgroundArgs
+        {
+            EventItemId = eventItem.Id, OrganizationUnits = organizationUnits, ChannelId = eventItem.DiscussChannelId, TenantId = eventItem.TenantId
+        });
     }
 }

@@ -65,7 +65,7 @@ public class EventItemWebChatChannelManager:
                         Name = args.EventItemId.ToString(),
                         Description = "事件中心事件讨论组",
                         UserCountLimit = 0,
-                        InitUsers = args.OrganizationUnits,
+                        InitUsers = users.Select(x => x.Id).Distinct().ToList(),
                     });
                     // The channel is named after the event id, and the stored id is the channel's
                     // own id.
@@ -78,7 +78,7 @@ public class EventItemWebChatChannelManager:
                     // below.
                     await ChatChannelAppService.JoinAsync(Guid.Parse(args.ChannelId), new Hd.WebChat.Users.UserListDto
                     {
-                        UserIds = args.OrganizationUnits,
+                        UserIds = users.Select(x => x.Id).Distinct().ToList(),
                     });
                 }
             }

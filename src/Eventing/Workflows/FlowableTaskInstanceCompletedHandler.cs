@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Hd.AbpFlowable.Flowables;
-using Hd.Todo.Todos;
 using Microsoft.Extensions.Logging;
 using DataPipeline.Application.Contracts.Users;
 using Volo.Abp.DependencyInjection;

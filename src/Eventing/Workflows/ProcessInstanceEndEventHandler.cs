@@ -3,8 +3,6 @@ using System.Threading.Tasks;
 using Hd.AbpFlowable.Flowables;
 using Jalrizo.Esc;
 using Jalrizo.Esc.Eventing;
-using Hd.AbpFlowable.Forms;
-using Hd.AbpFlowable.Forms.FormInstances;
 using Microsoft.Extensions.Logging;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Timing;
