@@ -38,6 +38,7 @@ public class EscApplicationAutoMapperProfile : Profile
 
         CreateMap<EventTransfer, EventTransferDto>();
         CreateMap<EventPushItem, EventPushItemDto>();
+        CreateMap<EventPushRecord, EventPushRecordDto>();
 
         // Users is ignored because EventItemDto gives it no source.
         CreateMap<EventItemDto, EventItemEto>()

@@ -9,6 +9,7 @@ using Jalrizo.Esc.Sdk.Contracts;
 using Jalrizo.Esc.Sources;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp;
 using Volo.Abp.Application;
 using Volo.Abp.AutoMapper;
 using Volo.Abp.BackgroundWorkers;

@@ -88,7 +88,7 @@ namespace Volo.Abp.Domain
 
 namespace Volo.Abp.Application
 {
-    [DependsOn(typeof(Domain.AbpDddDomainModule))]
+    [DependsOn(typeof(Domain.AbpDddDomainModule), typeof(AbpAuthorizationModule))]
     public class AbpDddApplicationModule : AbpModule
     {
     }

@@ -29,6 +29,12 @@ public abstract class AbpDbContext<TDbContext>(DbContextOptions<TDbContext> opti
         var now = LazyServiceProvider?.LazyGetRequiredService<IClock>().Now ?? DateTime.Now;
         var userId = LazyServiceProvider?.LazyGetRequiredService<ICurrentUser>().Id;
         var events = new List<object>();
+        // As ABP does, an aggregate whose child collection changed counts as updated.
+        foreach (var entry in ChangeTracker.Entries<IHasExtraProperties>().Where(e => e.State == EntityState.Unchanged && e.Collections.Any(c => c.IsModified)).ToList())
+        {
+            entry.State = EntityState.Modified;
+        }
+
         foreach (var entry in ChangeTracker.Entries().ToList())
         {
             if (entry.State == EntityState.Added)

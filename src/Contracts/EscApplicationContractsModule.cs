@@ -1,0 +1,5 @@
+using Volo.Abp.Modularity;
+
+namespace Jalrizo.Esc;
+
+public class EscApplicationContractsModule : AbpModule;

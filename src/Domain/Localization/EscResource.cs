@@ -1,0 +1,3 @@
+namespace Jalrizo.Esc.Localization;
+
+public class EscResource;
