@@ -23,6 +23,9 @@ public class EfCoreEventItemRepository(IDbContextProvider<EscDbContext> provider
         .Include(x => x.Merges).ThenInclude(x => x.Child).ThenInclude(x => x.Orders)
         .AsSplitQuery();
 
+    public static IQueryable<EventItem> WhereText(IQueryable<EventItem> query, string filter) =>
+        query.WhereIf(!filter.IsNullOrWhiteSpace(), x => x.Title.Contains(filter) || x.Code.Contains(filter) || x.Description.Contains(filter));
+
     public static IQueryable<T> Sort<T>(IQueryable<T> query, string sorting, string prefix = "") => query.OrderBy(
         string.Join(",", (sorting.IsNullOrWhiteSpace() ? "OccurTime desc" : sorting).Split(',').Select(x => prefix + x.Trim())));
 
@@ -93,8 +96,7 @@ public class EfCoreEventItemRepository(IDbContextProvider<EscDbContext> provider
     private static IQueryable<EventItem> Filter(IQueryable<EventItem> query, string filter, DateTime? begin, DateTime? end,
         Guid? creator, Guid? dutyUserId, Guid? copyToUserId, Guid? watchUserId, Guid? deviceId, bool? isDeferred,
         List<EventStatus> statuses, List<Guid> organizationUnitIds, List<Guid> eventSourceIds, List<int> severityLevels,
-        List<Guid> labelIds) => query
-        .WhereIf(!filter.IsNullOrWhiteSpace(), x => x.Title.Contains(filter) || x.Code.Contains(filter) || x.Description.Contains(filter))
+        List<Guid> labelIds) => WhereText(query, filter)
         .WhereIf(begin.HasValue, x => x.OccurTime >= begin)
         .WhereIf(end.HasValue, x => x.OccurTime <= end)
         .WhereIf(creator.HasValue, x => x.CreatorId == creator)
@@ -123,8 +125,8 @@ public class EfCoreEventItemReadOnlyRepository(IDbContextProvider<EscDbContext> 
     public async Task<long> GetCountAsync(string filterText = null, Guid? deviceId = null) =>
         await (await QueryAsync(filterText, deviceId)).LongCountAsync();
 
-    private async Task<IQueryable<EventItem>> QueryAsync(string filter, Guid? deviceId) => (await GetQueryableAsync())
-        .WhereIf(!filter.IsNullOrWhiteSpace(), x => x.Title.Contains(filter) || x.Code.Contains(filter) || x.Description.Contains(filter))
+    private async Task<IQueryable<EventItem>> QueryAsync(string filter, Guid? deviceId) =>
+        EfCoreEventItemRepository.WhereText(await GetQueryableAsync(), filter)
         .WhereIf(deviceId.HasValue, x => x.DeviceId == deviceId);
 }
 

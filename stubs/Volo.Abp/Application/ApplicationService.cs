@@ -9,7 +9,6 @@ using Volo.Abp.BackgroundJobs;
 using Volo.Abp.Caching;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.EventBus;
-using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Guids;
 using Volo.Abp.Linq;
 using Volo.Abp.Localization;
@@ -72,16 +71,8 @@ namespace Volo.Abp.Domain
         public override void PostConfigureServices(ServiceConfigurationContext context)
         {
             var handlerTypes = (AbpHandlerTypes)context.Services.First(x => x.ServiceType == typeof(AbpHandlerTypes)).ImplementationInstance!;
-            var markers = new[] { typeof(ILocalEventHandler<>), typeof(IDistributedEventHandler<>), typeof(AsyncBackgroundJob<>) };
-            foreach (var type in context.Services.Select(x => x.ImplementationType).Where(x => x is { IsAbstract: false, IsGenericTypeDefinition: false }).Distinct())
-            {
-                if (type.GetInterfaces().Any(i => i.IsGenericType && markers.Contains(i.GetGenericTypeDefinition())) || IsJob(type))
-                {
-                    handlerTypes.Types.Add(type);
-                }
-            }
-
-            static bool IsJob(Type type) => type.BaseType != null && (type.BaseType.IsGenericType && type.BaseType.GetGenericTypeDefinition() == typeof(AsyncBackgroundJob<>) || IsJob(type.BaseType));
+            handlerTypes.Types.AddRange(context.Services.Where(x => !x.IsKeyedService).Select(x => x.ImplementationType)
+                .Where(x => x is { IsAbstract: false, IsGenericTypeDefinition: false }).Distinct());
         }
     }
 }

@@ -11,13 +11,6 @@ using Volo.Abp.Uow;
 
 namespace Volo.Abp.BackgroundJobs
 {
-    public enum BackgroundJobPriority
-    {
-        Low = 5,
-        Normal = 10,
-        High = 15
-    }
-
     public abstract class AsyncBackgroundJob<TArgs>
     {
         public ILogger<AsyncBackgroundJob<TArgs>> Logger { get; set; }
@@ -27,22 +20,18 @@ namespace Volo.Abp.BackgroundJobs
 
     public interface IBackgroundJobManager
     {
-        Task<string> EnqueueAsync<TArgs>(TArgs args, BackgroundJobPriority priority = BackgroundJobPriority.Normal, TimeSpan? delay = null);
+        Task<string> EnqueueAsync<TArgs>(TArgs args);
     }
 
     public class BackgroundJobManager(IUnitOfWorkManager unitOfWorkManager, BackgroundJobQueue queue) : IBackgroundJobManager, ITransientDependency
     {
-        public async Task<string> EnqueueAsync<TArgs>(TArgs args, BackgroundJobPriority priority = BackgroundJobPriority.Normal, TimeSpan? delay = null)
+        public async Task<string> EnqueueAsync<TArgs>(TArgs args)
         {
             var id = Guid.NewGuid().ToString();
-            Func<Task> post = async () =>
+            Func<Task> post = () =>
             {
-                if (delay.HasValue)
-                {
-                    await Task.Delay(delay.Value);
-                }
-
                 queue.Channel.Writer.TryWrite((typeof(TArgs), args));
+                return Task.CompletedTask;
             };
             if (unitOfWorkManager.Current != null)
             {

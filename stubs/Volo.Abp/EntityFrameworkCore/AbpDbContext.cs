@@ -53,7 +53,7 @@ public abstract class AbpDbContext<TDbContext>(DbContextOptions<TDbContext> opti
 
         var result = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
         var eventBus = LazyServiceProvider?.LazyGetRequiredService<ILocalEventBus>();
-        foreach (var eventData in events.Where(_ => eventBus != null))
+        foreach (var eventData in eventBus == null ? [] : events)
         {
             await eventBus.PublishAsync(eventData.GetType(), eventData);
         }
@@ -61,7 +61,7 @@ public abstract class AbpDbContext<TDbContext>(DbContextOptions<TDbContext> opti
         return result;
     }
 
-    private static void Set(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entry, string name, object value)
+    private static void Set(EntityEntry entry, string name, object value)
     {
         if (entry.Metadata.FindProperty(name) != null)
         {
@@ -69,7 +69,7 @@ public abstract class AbpDbContext<TDbContext>(DbContextOptions<TDbContext> opti
         }
     }
 
-    private static void SetIfDefault(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entry, string name, object value)
+    private static void SetIfDefault(EntityEntry entry, string name, object value)
     {
         if (entry.Metadata.FindProperty(name) != null && entry.Property(name).CurrentValue is null or DateTime { Ticks: 0 })
         {

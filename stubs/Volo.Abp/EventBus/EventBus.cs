@@ -1,4 +1,5 @@
 // Stand-in for Volo.Abp.EventBus: in-process local and distributed event buses.
+using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.EventBus.Distributed;
@@ -17,12 +18,14 @@ namespace Volo.Abp.EventBus
         Task PublishAsync(Type eventType, object eventData);
     }
 
-    /// <summary>Registered implementation types of handlers and jobs, collected after all modules configured services.</summary>
+    /// <summary>The registered implementation types, collected after all modules configured services, so that handlers and jobs are found by what they implement.</summary>
     public class AbpHandlerTypes
     {
+        private readonly ConcurrentDictionary<Type, Type[]> _implementing = new();
+
         public List<Type> Types { get; } = new();
 
-        public IEnumerable<Type> Implementing(Type closedInterface) => Types.Where(closedInterface.IsAssignableFrom);
+        public Type[] Implementing(Type serviceType) => _implementing.GetOrAdd(serviceType, t => Types.Where(t.IsAssignableFrom).ToArray());
     }
 
     public class EventHandlerInvoker(AbpHandlerTypes handlerTypes, IUnitOfWorkManager unitOfWorkManager) : ISingletonDependency
@@ -30,8 +33,8 @@ namespace Volo.Abp.EventBus
         public async Task InvokeAsync(Type handlerInterface, Type eventType, object eventData)
         {
             var closed = handlerInterface.MakeGenericType(eventType);
-            var handlers = handlerTypes.Implementing(closed).ToList();
-            if (handlers.Count == 0)
+            var handlers = handlerTypes.Implementing(closed);
+            if (handlers.Length == 0)
             {
                 return;
             }

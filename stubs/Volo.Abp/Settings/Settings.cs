@@ -19,16 +19,16 @@ namespace Volo.Abp.Settings
     {
         public async Task<string> GetOrNullAsync(string name)
         {
-            var value = await settingManager.GetOrNullForCurrentTenantAsync(name, fallback: false);
+            var value = await settingManager.GetOrNullForCurrentTenantAsync(name, fallback: currentTenant.Id == null);
             if (value == null && currentTenant.Id != null)
             {
                 using (currentTenant.Change(null))
                 {
-                    value = await settingManager.GetOrNullForCurrentTenantAsync(name, fallback: false);
+                    value = await settingManager.GetOrNullForCurrentTenantAsync(name);
                 }
             }
 
-            return value ?? await settingManager.GetOrNullForCurrentTenantAsync(name);
+            return value;
         }
     }
 }
