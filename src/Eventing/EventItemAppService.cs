@@ -469,7 +469,7 @@ namespace Jalrizo.Esc.Eventing
         [UnitOfWork]
         public async Task<PagedResultDto<EventItemDto>> GetListAsync(GetEventItemsInput input)
         {
-            var key = input.Key();
+            var key = $"{input.Key()}|{CurrentUser.Id}";
             var cachedData = await EventListCache.GetAsync(key);
             if (cachedData != null)
             {

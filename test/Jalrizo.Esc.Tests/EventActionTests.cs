@@ -100,7 +100,9 @@ public class EventActionTests(EscFactory factory)
         var admin = factory.As(Admin);
         await admin.CallAsync(HttpMethod.Post, "api/app/event-item/watching-event?code=" + e.Str("code"));
         Assert.Equal([Admin.ToString()], Strings(await factory.GetEventAsync(e.Guid("id")), "watchingUsers"));
-        Assert.Equal(1, (await admin.CallAsync(HttpMethod.Get, $"api/app/event-item/list?Filter={e.Str("code")}&Watching=true")).Int("totalCount"));
+        var watched = $"api/app/event-item/list?Filter={e.Str("code")}&Watching=true";
+        Assert.Equal(1, (await admin.CallAsync(HttpMethod.Get, watched)).Int("totalCount"));
+        Assert.Equal(0, (await factory.As(Operator).CallAsync(HttpMethod.Get, watched)).Int("totalCount"));
 
         await admin.CallAsync(HttpMethod.Post, "api/app/event-item/un-watching-event?code=" + e.Str("code"));
         await admin.CallAsync(HttpMethod.Post, "api/app/event-item/copy-to", new { eventCode = e.Str("code"), users = new[] { Operator } });
