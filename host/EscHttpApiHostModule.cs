@@ -44,7 +44,7 @@ public class BearerUserHandler(IOptionsMonitor<AuthenticationSchemeOptions> opti
         var identity = new ClaimsIdentity(
         [
             new Claim(ClaimTypes.NameIdentifier, user.Id.ToString()), new Claim(ClaimTypes.Name, user.UserName),
-            new Claim(ClaimTypes.GivenName, user.Name ?? ""), new Claim(ClaimTypes.Surname, user.Surname ?? "")
+            new Claim(ClaimTypes.GivenName, user.Name ?? "")
         ], Scheme);
         return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme));
     }

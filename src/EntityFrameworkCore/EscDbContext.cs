@@ -56,7 +56,7 @@ public class EscDbContext(DbContextOptions<EscDbContext> options) : AbpDbContext
         builder.Entity<DeviceInspectItemEventItem>().HasIndex(x => x.EventItemId);
         builder.Entity<EventLabel>().HasIndex(x => x.Text);
         builder.Entity<EventSource>().HasIndex(x => x.Key);
-        builder.Entity<EventStandard>().Property(x => x.TenantId);
+        builder.Entity<EventStandard>();
         builder.Entity<EventTransfer>();
         builder.Entity<EventPushItem>().HasIndex(x => x.Name);
         builder.Entity<EventPushRecord>().HasIndex(x => x.EventCode);

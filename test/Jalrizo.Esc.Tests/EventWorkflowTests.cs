@@ -141,7 +141,7 @@ public class EventWorkflowTests(EscFactory factory)
         Assert.Equal(1, childList.Int("totalCount"));
 
         var channel = await WaitForChannelAsync(visible);
-        await FactoryEventuallyMemberAsync(channel, Operator);
+        await EventuallyAsync(() => Task.FromResult(Members(channel).Contains(Operator)));
         Assert.Contains(Admin, Members(channel));
     }
 
@@ -151,8 +151,6 @@ public class EventWorkflowTests(EscFactory factory)
         await EventuallyAsync(async () => !string.IsNullOrEmpty(channel = (await factory.GetEventAsync(e.Guid("id"))).Str("discussChannelId")));
         return Guid.Parse(channel);
     }
-
-    private Task FactoryEventuallyMemberAsync(Guid channel, Guid user) => EventuallyAsync(() => Task.FromResult(Members(channel).Contains(user)));
 
     private HashSet<Guid> Members(Guid channel)
     {

@@ -60,9 +60,3 @@ public class CreationAuditedEntityDto<TKey> : EntityDto<TKey>
     public DateTime CreationTime { get; set; }
     public Guid? CreatorId { get; set; }
 }
-
-public class AuditedEntityDto<TKey> : CreationAuditedEntityDto<TKey>
-{
-    public DateTime? LastModificationTime { get; set; }
-    public Guid? LastModifierId { get; set; }
-}

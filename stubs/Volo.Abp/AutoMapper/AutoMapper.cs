@@ -12,7 +12,6 @@ namespace Volo.Abp.ObjectMapping
     public interface IObjectMapper
     {
         TDestination Map<TSource, TDestination>(TSource source);
-        TDestination Map<TSource, TDestination>(TSource source, TDestination destination);
     }
 
     // ReSharper disable once UnusedTypeParameter
@@ -39,8 +38,6 @@ namespace Volo.Abp.AutoMapper
     public class AutoMapperObjectMapper(IMapper mapper) : IObjectMapper
     {
         public TDestination Map<TSource, TDestination>(TSource source) => source == null ? default : mapper.Map<TSource, TDestination>(source);
-
-        public TDestination Map<TSource, TDestination>(TSource source, TDestination destination) => source == null ? default : mapper.Map(source, destination);
     }
 
     public class AutoMapperObjectMapper<TContext>(IMapper mapper) : AutoMapperObjectMapper(mapper), IObjectMapper<TContext>;

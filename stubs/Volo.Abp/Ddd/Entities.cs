@@ -1,5 +1,4 @@
 // Stand-in for Volo.Abp.Ddd.Domain: entity and aggregate bases, extra properties and entity events.
-using System.Text.Json;
 using Volo.Abp.Data;
 
 namespace Volo.Abp.Domain.Entities
@@ -25,20 +24,6 @@ namespace Volo.Abp.Domain.Entities
         protected Entity(TKey id)
         {
             Id = id;
-        }
-    }
-
-    public abstract class CreationAuditedEntity<TKey> : Entity<TKey>
-    {
-        public virtual DateTime CreationTime { get; set; }
-        public virtual Guid? CreatorId { get; set; }
-
-        protected CreationAuditedEntity()
-        {
-        }
-
-        protected CreationAuditedEntity(TKey id) : base(id)
-        {
         }
     }
 
@@ -123,22 +108,6 @@ namespace Volo.Abp.Data
         {
             source.ExtraProperties[name] = value;
             return source;
-        }
-
-        public static object GetProperty(this IHasExtraProperties source, string name, object defaultValue = null)
-        {
-            return source.ExtraProperties.TryGetValue(name, out var value) ? value : defaultValue;
-        }
-
-        public static TProperty GetProperty<TProperty>(this IHasExtraProperties source, string name, TProperty defaultValue = default)
-        {
-            return source.GetProperty(name) switch
-            {
-                null => defaultValue,
-                TProperty value => value,
-                JsonElement element => element.Deserialize<TProperty>(new JsonSerializerOptions(JsonSerializerDefaults.Web)),
-                var value => (TProperty)Convert.ChangeType(value, typeof(TProperty))
-            };
         }
     }
 }

@@ -12,7 +12,6 @@ public interface IRepository<TEntity, TKey> where TEntity : class, IEntity<TKey>
     Task DeleteAsync(TKey id, bool autoSave = false, CancellationToken cancellationToken = default);
     Task<TEntity> GetAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default);
     Task<TEntity> FindAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default);
-    Task<List<TEntity>> GetListAsync(bool includeDetails = false, CancellationToken cancellationToken = default);
     Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default);
     Task<IQueryable<TEntity>> GetQueryableAsync();
     Task<IQueryable<TEntity>> WithDetailsAsync();

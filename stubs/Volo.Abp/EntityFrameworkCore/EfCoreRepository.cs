@@ -87,11 +87,6 @@ namespace Volo.Abp.EntityFrameworkCore
             return await query.FirstOrDefaultAsync(e => e.Id.Equals(id), cancellationToken);
         }
 
-        public async Task<List<TEntity>> GetListAsync(bool includeDetails = false, CancellationToken cancellationToken = default)
-        {
-            return await (includeDetails ? await WithDetailsAsync() : await GetQueryableAsync()).ToListAsync(cancellationToken);
-        }
-
         public async Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default)
         {
             return await (includeDetails ? await WithDetailsAsync() : await GetQueryableAsync()).Where(predicate).ToListAsync(cancellationToken);
@@ -139,8 +134,6 @@ namespace Volo.Abp.EntityFrameworkCore
     {
         public Task<T> FirstOrDefaultAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) => queryable.FirstOrDefaultAsync(cancellationToken);
         public Task<List<T>> ToListAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) => queryable.ToListAsync(cancellationToken);
-        public Task<int> CountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) => queryable.CountAsync(cancellationToken);
-        public Task<bool> AnyAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default) => queryable.AnyAsync(cancellationToken);
     }
 
     [DependsOn(typeof(AbpDddDomainModule))]
@@ -160,8 +153,6 @@ namespace Volo.Abp.Linq
     {
         Task<T> FirstOrDefaultAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
         Task<List<T>> ToListAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
-        Task<int> CountAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
-        Task<bool> AnyAsync<T>(IQueryable<T> queryable, CancellationToken cancellationToken = default);
     }
 }
 

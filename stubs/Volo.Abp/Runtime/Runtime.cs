@@ -11,7 +11,6 @@ namespace Volo.Abp.MultiTenancy
     public interface ICurrentTenant
     {
         Guid? Id { get; }
-        bool IsAvailable { get; }
         IDisposable Change(Guid? id, string name = null);
     }
 
@@ -20,7 +19,6 @@ namespace Volo.Abp.MultiTenancy
         private static readonly AsyncLocal<Guid?> CurrentId = new();
 
         public Guid? Id => CurrentId.Value;
-        public bool IsAvailable => Id.HasValue;
 
         public IDisposable Change(Guid? id, string name = null)
         {
@@ -72,21 +70,17 @@ namespace Volo.Abp.Users
 {
     public interface ICurrentUser
     {
-        bool IsAuthenticated { get; }
         Guid? Id { get; }
         string UserName { get; }
         string Name { get; }
-        string SurName { get; }
         Guid? TenantId { get; }
     }
 
     public class CurrentUser(ICurrentPrincipalAccessor principalAccessor) : ICurrentUser, ITransientDependency
     {
-        public bool IsAuthenticated => Id.HasValue;
         public Guid? Id => System.Security.Principal.AbpClaimsIdentityExtensions.FindUserId(principalAccessor.Principal);
         public string UserName => principalAccessor.Principal?.FindFirst(ClaimTypes.Name)?.Value;
         public string Name => principalAccessor.Principal?.FindFirst(ClaimTypes.GivenName)?.Value;
-        public string SurName => principalAccessor.Principal?.FindFirst(ClaimTypes.Surname)?.Value;
         public Guid? TenantId => null;
     }
 
@@ -157,7 +151,6 @@ namespace Volo.Abp.Caching
     {
         Task<TCacheItem> GetAsync(string key);
         Task SetAsync(string key, TCacheItem value, DistributedCacheEntryOptions options = null);
-        Task RemoveAsync(string key);
     }
 
     public class DistributedCache<TCacheItem>(IDistributedCache cache) : IDistributedCache<TCacheItem> where TCacheItem : class
@@ -174,7 +167,5 @@ namespace Volo.Abp.Caching
         {
             return cache.SetAsync(Normalize(key), JsonSerializer.SerializeToUtf8Bytes(value), options ?? new DistributedCacheEntryOptions());
         }
-
-        public Task RemoveAsync(string key) => cache.RemoveAsync(Normalize(key));
     }
 }
