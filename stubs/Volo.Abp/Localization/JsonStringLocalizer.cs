@@ -1,4 +1,5 @@
 // Stand-in for Volo.Abp.Localization: strings of a resource class from its embedded JSON file.
+using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Extensions.Localization;
 
@@ -6,7 +7,12 @@ namespace Volo.Abp.Localization;
 
 public class JsonStringLocalizerFactory : IStringLocalizerFactory
 {
-    public IStringLocalizer Create(Type resourceSource)
+    private readonly ConcurrentDictionary<Type, IStringLocalizer> _localizers = new();
+
+    // Each resource's file is read once; the factory is a singleton.
+    public IStringLocalizer Create(Type resourceSource) => _localizers.GetOrAdd(resourceSource, Load);
+
+    private static IStringLocalizer Load(Type resourceSource)
     {
         var assembly = resourceSource.Assembly;
         var name = assembly.GetManifestResourceNames().FirstOrDefault(x => x.EndsWith($".{resourceSource.Name}.json"));
