@@ -55,7 +55,7 @@ public class EscOpenAppService :
 
         var eventHandle = $"【{input.UserName}】对事件【`{eventItem.Code}`】添加处理记录！";
         await CreateRecoredAsync(eventItem.Code, eventHandle, input.Remark, input.UserId,
-            files: input.RemarkImages.Split(",").ToList(),entityId:eventItem.Id.ToString());
+            files: input.RemarkImages?.Split(",", StringSplitOptions.RemoveEmptyEntries).ToList(),entityId:eventItem.Id.ToString());
         // Either closes the event through the close service or marks it Processing. The update
         // that follows saves whichever change was made.
         if (input.IsCompleted)

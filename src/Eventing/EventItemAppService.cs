@@ -417,7 +417,7 @@ namespace Jalrizo.Esc.Eventing
                 
                 if (entity == null || entity.Status != EventStatus.Untreated)
                 {
-                    throw new UserFriendlyException($"当前事件【{entity.Title}】当前状态不允许忽略", logLevel: LogLevel.Warning);
+                    throw new UserFriendlyException($"当前事件【{entity?.Title}】当前状态不允许忽略", logLevel: LogLevel.Warning);
                 }
 
                 entity.SetStatus(EventStatus.Ignore);
@@ -655,6 +655,9 @@ namespace Jalrizo.Esc.Eventing
                         statuses.Add(EventStatus.Processing);
                         statuses.Add(EventStatus.DelayProcess);
                         break;
+                    case 8:
+                        statuses.Add(EventStatus.Merged);
+                        break;
                 }
             }
             else if (!input.Statuses.IsNullOrEmpty())
@@ -722,6 +725,10 @@ namespace Jalrizo.Esc.Eventing
         public async Task<EventItemDto> UpdateAsync(Guid id, EditEventItemInput input)
         {
             var entity = await _eventItemManager.FindByIdAsync(id, true);
+            if (entity == null)
+            {
+                throw new JalrizoUserFriendlyException(ErrorDescriber.EventNotExist);
+            }
 
             entity.Title = input.Title;
             entity.TimeLimit = input.TimeLimit;
@@ -988,7 +995,7 @@ namespace Jalrizo.Esc.Eventing
             }
             catch (Exception e)
             {
-                Logger.LogInformation("同步工单出错：",e);
+                Logger.LogWarning(e, "同步工单出错：");
             }
 
             return result;
@@ -1145,6 +1152,9 @@ namespace Jalrizo.Esc.Eventing
                         statuses.Add(EventStatus.Untreated);
                         statuses.Add(EventStatus.Processing);
                         statuses.Add(EventStatus.DelayProcess);
+                        break;
+                    case 8:
+                        statuses.Add(EventStatus.Merged);
                         break;
                 }
             }

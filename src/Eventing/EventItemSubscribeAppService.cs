@@ -5,6 +5,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Dtos;
+using Volo.Abp.Authorization;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Users;
@@ -46,6 +47,11 @@ namespace Jalrizo.Esc.Eventing
         [Authorize("Esc.EventItemSubscribe.Delete")]
         public async Task DeleteAsync(Guid id)
         {
+            var m = await _eventItemSubscribeLabelRepository.FindAsync(id);
+            if (m != null && m.UserId != CurrentUser.GetId())
+            {
+                throw new AbpAuthorizationException();
+            }
             await _eventItemSubscribeLabelRepository.DeleteAsync(id);
         }
 
@@ -59,6 +65,10 @@ namespace Jalrizo.Esc.Eventing
         public async Task<EventItemSubscribeLabelDto> UpdateAsync(Guid id, string labelName)
         {
             var m = await _eventItemSubscribeLabelRepository.GetAsync(id);
+            if (m.UserId != CurrentUser.GetId())
+            {
+                throw new AbpAuthorizationException();
+            }
             m.SetLableName(labelName);
             m = await _eventItemSubscribeLabelRepository.UpdateAsync(m);
             return Map(m);

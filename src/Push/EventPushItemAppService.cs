@@ -11,8 +11,9 @@ namespace Jalrizo.Esc.Push;
 
 /// <summary>
 /// Manages push targets. Repository2 holds push records and is used only to block deleting targets
-/// that are already in use.
+/// that are already in use. Callers must be authenticated.
 /// </summary>
+[Authorize]
 public class EventPushItemAppService : EscAppService, IEventPushItemAppService
 {
     protected IEventPushItemRepository Repository { get; set; }

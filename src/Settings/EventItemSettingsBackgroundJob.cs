@@ -213,9 +213,7 @@ public class EventItemSettingsBackgroundJob : AsyncBackgroundJob<EventItemSettin
             }
             catch (Exception ex)
             {
-                // Failures are logged only at Debug level, so they do not show up under the usual
-                // log levels.
-                Logger.LogDebug("配置组织可见性时出错：", ex);
+                Logger.LogWarning(ex, "配置组织可见性时出错：");
             }
         }
     }

@@ -85,9 +85,9 @@ public class EventItemWebChatChannelManager:
         }
         catch (Exception e)
         {
-            // Every failure ends here and is only logged, so the background job finishes without
-            // rethrowing.
-            Logger.LogDebug("创建事件讨论组报错！", e);
+            // Every failure is logged with its exception and rethrown, so the background job fails.
+            Logger.LogError(e, "创建事件讨论组报错！");
+            throw;
         }
     }
 }

@@ -83,13 +83,15 @@ public class EventActionTests(EscFactory factory)
 
         var open = new { eventId = e.Guid("id"), userId = Operator, userName = "operator", remark = "现场", remarkImages = "a.png,b.png", isCompleted = false };
         await factory.As(Operator).CallAsync(HttpMethod.Post, "api/app/esc-open/event-handle-record", open);
+        await factory.As(Operator).CallAsync(HttpMethod.Post, "api/app/esc-open/event-handle-record", open with { remark = "无图", remarkImages = (string)null });
         await factory.As(Operator).CallAsync(HttpMethod.Post, "api/app/esc-open/event-handle-record", open with { isCompleted = true });
         var closed = await factory.GetEventAsync(e.Guid("id"));
 
         Assert.Equal((int)EventStatus.Closed, Status(closed));
         var records = await RecordsAsync(e);
-        Assert.Equal(3, records.Length);
+        Assert.Equal(4, records.Length);
         Assert.Contains(records, r => r.Str("text") == "现场" && r.GetProperty("files").GetArrayLength() == 2);
+        Assert.Contains(records, r => r.Str("text") == "无图" && r.GetProperty("files").GetArrayLength() == 0);
         await factory.As(null).CallAsync(HttpMethod.Post, "api/app/esc-open/event-handle-record", open, 401);
     }
 

@@ -3,7 +3,9 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Hd.WebChat;
 using Jalrizo.Esc.Eventing;
+using Jalrizo.Esc.WebChats;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.SettingManagement;
 using Xunit;
 using static Jalrizo.Esc.Tests.EscFactory;
@@ -143,6 +145,9 @@ public class EventWorkflowTests(EscFactory factory)
         var channel = await WaitForChannelAsync(visible);
         await EventuallyAsync(() => Task.FromResult(Members(channel).Contains(Operator)));
         Assert.Contains(Admin, Members(channel));
+        // A channel the chat server no longer knows fails the job rather than passing for done.
+        var lost = new EventItemWebChatChannelBackgroundArgs { EventItemId = visible.Guid("id"), OrganizationUnits = [ChildUnit], ChannelId = Guid.NewGuid().ToString() };
+        await Assert.ThrowsAsync<EntityNotFoundException>(() => factory.WithServiceAsync<EventItemWebChatChannelManager, bool>(async job => { await job.ExecuteAsync(lost); return true; }));
     }
 
     private async Task<Guid> WaitForChannelAsync(JsonElement e)

@@ -16,6 +16,8 @@ public class LabelTests(EscFactory factory)
         var id = (await admin.CallAsync(HttpMethod.Post, $"{Url}?labelName=旧{tag}")).Guid("id");
 
         Assert.Equal("新" + tag, (await admin.CallAsync(HttpMethod.Put, $"{Url}/{id}?labelName=新{tag}")).Str("lableName"));
+        await factory.As(Operator).CallAsync(HttpMethod.Put, $"{Url}/{id}?labelName=他人{tag}", expect: 403);
+        await factory.As(Operator).CallAsync(HttpMethod.Delete, $"{Url}/{id}", expect: 403);
         async Task<string[]> Mine(HttpClient user) => (await user.CallAsync(HttpMethod.Get, $"{Url}/list?MaxResultCount=1000")).Items().Select(x => x.Str("lableName")).ToArray();
         Assert.Contains("新" + tag, await Mine(admin));
         Assert.DoesNotContain("新" + tag, await Mine(factory.As(Operator)));

@@ -21,6 +21,7 @@ public class PushTests(EscFactory factory)
 
         Assert.Equal(name, (await admin.CallAsync(HttpMethod.Get, $"{Url}/{id}")).Str("name"));
         Assert.Equal([id], (await admin.CallAsync(HttpMethod.Get, $"{Url}/list?Filter={name}")).Items().Select(x => x.Guid("id")));
+        await factory.As(null).CallAsync(HttpMethod.Get, $"{Url}/list?Filter={name}", expect: 401);
         var edited = await admin.CallAsync(HttpMethod.Put, $"{Url}/{id}", new { name = name + "改", domain = "http://d", api = "/a", enabled = false });
         Assert.False(edited.GetProperty("enabled").GetBoolean());
         Assert.Equal(id, (await admin.CallAsync(HttpMethod.Get, $"{Url}/by-name?name={name}改")).Guid("id"));
