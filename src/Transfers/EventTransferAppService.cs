@@ -114,8 +114,8 @@ public class EventTransferAppService : EscAppService,
         var newEvent = await _eventItemManager.FindByIdAsync(eventItem.Id, true);
         var dto = EventItemHelper.MapToDto(newEvent);
         dto.DutyOrganizationUnitId = input.OrganizationUnitId;
-        var eto = ObjectMapper.Map<EventItemDto, EventItemEto>(dto);
         dto.FileTokens = eventItem.Attachments.Select(x => x.FileToken).ToList();
+        var eto = ObjectMapper.Map<EventItemDto, EventItemEto>(dto);
         await _distributedEventBus.PublishAsync(eto);
 
         return dto;

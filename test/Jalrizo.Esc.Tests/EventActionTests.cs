@@ -1,6 +1,11 @@
+using System.Net.Http.Headers;
 using System.Text.Json;
 using Jalrizo.Esc.Eventing;
+using Jalrizo.Esc.Eventing.ETOs;
 using Jalrizo.Esc.Transfers;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.EventBus.Distributed;
 using Xunit;
 using static Jalrizo.Esc.Tests.EscFactory;
 
@@ -172,5 +177,28 @@ public class EventActionTests(EscFactory factory)
         await factory.As(Admin).CallAsync(HttpMethod.Post, "api/app/event-item/complete", new { eventCode = e.Str("code") });
         await factory.As(Admin).CallAsync(HttpMethod.Post, "api/app/event-transfer/transfer-internal",
             new { eventItemId = e.Guid("id"), organizationUnitId = ParentUnit }, 403);
+
+        // Subscribers of the transfer's distributed event get the event's attachment tokens.
+        var bus = new PublishedEvents();
+        using var host = factory.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IDistributedEventBus>(bus)));
+        var client = host.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Admin.ToString());
+        var attached = await client.CallAsync(HttpMethod.Post, "api/app/event-item", new
+        {
+            eventSourceId = await factory.CreateSourceAsync(), title = "附件流转", dispatchOrganizationUnitId = ParentUnit, severityLevel = 1, fileTokens = new[] { "tok" }
+        });
+        await client.CallAsync(HttpMethod.Post, "api/app/event-transfer/transfer-internal", new { eventItemId = attached.Guid("id"), organizationUnitId = ChildUnit });
+        Assert.Equal(["tok"], bus.Events.OfType<EventItemEto>().Last(x => x.DutyOrganizationUnitId == ChildUnit).FileTokens);
+    }
+
+    private sealed class PublishedEvents : IDistributedEventBus
+    {
+        public List<object> Events { get; } = [];
+
+        public Task PublishAsync<TEvent>(TEvent eventData) where TEvent : class
+        {
+            Events.Add(eventData);
+            return Task.CompletedTask;
+        }
     }
 }

@@ -15,6 +15,7 @@ public class EventItemEto
     public Guid DutyOrganizationUnitId { get; set; }
     public Guid? DutyUserId { get; set; }
     public List<string> Labels { get; set; } = [];
+    public List<string> FileTokens { get; set; } = [];
     public List<Guid> Users { get; set; } = [];
 }
 
