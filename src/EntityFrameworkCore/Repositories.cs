@@ -70,8 +70,8 @@ public class EfCoreEventLabelRepository(IDbContextProvider<EscDbContext> provide
         .WhereIf(!filter.IsNullOrWhiteSpace(), x => x.Text.Contains(filter)).OrderBy(x => x.Text).ToListAsync();
 }
 
-public class EfCoreEventItemSubscribelLabelRepository(IDbContextProvider<EscDbContext> provider)
-    : EfCoreRepository<EscDbContext, EventItemSubscribeLabel, Guid>(provider), IEventItemSubscribelLabelRepository
+public class EfCoreEventItemSubscribeLabelRepository(IDbContextProvider<EscDbContext> provider)
+    : EfCoreRepository<EscDbContext, EventItemSubscribeLabel, Guid>(provider), IEventItemSubscribeLabelRepository
 {
     public Task<List<EventItemSubscribeLabel>> GetListAsync(Guid userId) => GetListAsync(x => x.UserId == userId);
 

@@ -54,7 +54,7 @@ public class EscOpenAppService :
         }
 
         var eventHandle = $"【{input.UserName}】对事件【`{eventItem.Code}`】添加处理记录！";
-        await CreateRecoredAsync(eventItem.Code, eventHandle, input.Remark, input.UserId,
+        await CreateRecordAsync(eventItem.Code, eventHandle, input.Remark, input.UserId,
             files: input.RemarkImages?.Split(",", StringSplitOptions.RemoveEmptyEntries).ToList(),entityId:eventItem.Id.ToString());
         // Either closes the event through the close service or marks it Processing. The update
         // that follows saves whichever change was made.
@@ -84,7 +84,7 @@ public class EscOpenAppService :
         throw new NotImplementedException();
     }
 
-    private async Task CreateRecoredAsync(string code,
+    private async Task CreateRecordAsync(string code,
         string sysDesc,
         string remark,
         Guid userId,

@@ -54,7 +54,7 @@ namespace Jalrizo.Esc.Eventing
         private readonly IRepository<DeviceInspectItemEventItem, Guid> _deviceInspectItemEventItems;
         private readonly IEventItemTodoRepository _eventItemTodoRepository;
         private readonly IDeviceAppService _deviceAppService;
-        private readonly IEventItemSubscribelLabelRepository _eventItemSubscribeLabelRepository;
+        private readonly IEventItemSubscribeLabelRepository _eventItemSubscribeLabelRepository;
 
         private readonly IJsonSerializer _jsonSerializer;
         private readonly IDeviceEventItemRepository _deviceEventItemRepository;
@@ -87,7 +87,7 @@ namespace Jalrizo.Esc.Eventing
             IEventItemTodoRepository eventItemTodoRepository,
             IDeviceAppService deviceAppService,
             IJsonSerializer jsonSerializer,
-            IEventItemSubscribelLabelRepository eventItemSubscribeLabelRepository,
+            IEventItemSubscribeLabelRepository eventItemSubscribeLabelRepository,
             IDeviceEventItemRepository deviceEventItems,
             IDistributedCache<EventItemCacheDto> eventListCache, IEventItemCloseService eventItemCloseService)
         {
@@ -423,7 +423,7 @@ namespace Jalrizo.Esc.Eventing
                 entity.SetStatus(EventStatus.Ignore);
                 await _eventItemManager.IgnoreAsync(entity);
 
-                await CreateRecoredAsync(entity.Code, $"【{CurrentUser.UserName}】忽略了事件【`{entity.Code}`】", "", CurrentUser.GetId(), EventRecordMessageType.Ignore, entity.Id.ToString());
+                await CreateRecordAsync(entity.Code, $"【{CurrentUser.UserName}】忽略了事件【`{entity.Code}`】", "", CurrentUser.GetId(), EventRecordMessageType.Ignore, entity.Id.ToString());
             }
         }
 
@@ -455,7 +455,7 @@ namespace Jalrizo.Esc.Eventing
                 await _eventItemManager.UpdateAsync(topicEvent);
             }
 
-            await CreateRecoredAsync(topicEvent.Code, CurrentUser.UserName + "合并了事件！", "", CurrentUser.GetId(), EventRecordMessageType.Merge, topicEvent.Id.ToString());
+            await CreateRecordAsync(topicEvent.Code, CurrentUser.UserName + "合并了事件！", "", CurrentUser.GetId(), EventRecordMessageType.Merge, topicEvent.Id.ToString());
 
             await _eventItemManager.MergeAsync(input.Children, input.ToEventItemId);
         }
@@ -744,7 +744,7 @@ namespace Jalrizo.Esc.Eventing
             await _eventItemManager.SetAttachmentsAsync(entity, input.FileTokens.ToArray());
             entity = await _eventItemManager.UpdateAsync(entity);
 
-            await CreateRecoredAsync(entity.Code, $"【{CurrentUser.UserName}】编辑了事件【`{entity.Code}`】", "", CurrentUser.GetId(),
+            await CreateRecordAsync(entity.Code, $"【{CurrentUser.UserName}】编辑了事件【`{entity.Code}`】", "", CurrentUser.GetId(),
                 EventRecordMessageType.Other, entity.Id.ToString());
 
             return ObjectMapper.Map<EventItem, EventItemDto>(entity);
@@ -785,7 +785,7 @@ namespace Jalrizo.Esc.Eventing
             if (eventItem != null)
             {
                 var content = input.Content.IsNullOrEmpty() ? $"【{CurrentUser.UserName}】对事件【`{eventItem.Code}`】添加处理记录！" : input.Content;
-                await CreateRecoredAsync(input.EventCode, content,
+                await CreateRecordAsync(input.EventCode, content,
                     input.Remark, CurrentUser.GetId(),
                      input.MessageType, eventItem.Id.ToString(), input.Files);
                 eventItem.SetStatus(EventStatus.Processing);
@@ -807,7 +807,7 @@ namespace Jalrizo.Esc.Eventing
 
             if (eventItem != null)
             {
-                await CreateRecoredAsync(input.EventCode, "【" + CurrentUser.UserName + "】标记了事件为【已处理】！",
+                await CreateRecordAsync(input.EventCode, "【" + CurrentUser.UserName + "】标记了事件为【已处理】！",
                     input.Description, CurrentUser.GetId(),
                      EventRecordMessageType.End, eventItem.Id.ToString());
 
@@ -829,7 +829,7 @@ namespace Jalrizo.Esc.Eventing
             EI.WatchEvent(CurrentUser.Id.Value);
             await _eventItemManager.UpdateAsync(EI);
 
-            await CreateRecoredAsync(code, $"【{CurrentUser.UserName}】关注了事件【`{EI.Code}`】！", "", CurrentUser.GetId(), EventRecordMessageType.Watch, EI.Id.ToString());
+            await CreateRecordAsync(code, $"【{CurrentUser.UserName}】关注了事件【`{EI.Code}`】！", "", CurrentUser.GetId(), EventRecordMessageType.Watch, EI.Id.ToString());
         }
 
         /// <summary>
@@ -848,7 +848,7 @@ namespace Jalrizo.Esc.Eventing
             EI.UnWatch(CurrentUser.Id.Value);
             await _eventItemManager.UpdateAsync(EI);
 
-            await CreateRecoredAsync(code, $"【{CurrentUser.UserName}】取消关注了事件【`{EI.Code}`】！", "", CurrentUser.GetId(), EventRecordMessageType.Watch, EI.Id.ToString());
+            await CreateRecordAsync(code, $"【{CurrentUser.UserName}】取消关注了事件【`{EI.Code}`】！", "", CurrentUser.GetId(), EventRecordMessageType.Watch, EI.Id.ToString());
         }
 
         /// <summary>
@@ -931,7 +931,7 @@ namespace Jalrizo.Esc.Eventing
 
         }
 
-        private async Task CreateRecoredAsync(string code, string sysDesc, string remark, Guid userId,
+        private async Task CreateRecordAsync(string code, string sysDesc, string remark, Guid userId,
             EventRecordMessageType messageType = EventRecordMessageType.Event, string entityId = "",
             List<string> files = null)
         {
@@ -958,7 +958,7 @@ namespace Jalrizo.Esc.Eventing
             await _eventItemManager.GetByCodeAsync(input.EventCode);
 
             await _eventItemManager.CreateOrderAsync(input.EventCode, input.OrderCode, input.OrderTitle);
-            await CreateRecoredAsync(input.EventCode,
+            await CreateRecordAsync(input.EventCode,
                 $"【{CurrentUser.UserName}】创建了工单【`{input.OrderCode}`】！", "", CurrentUser.GetId(), EventRecordMessageType.Order, input.OrderCode);
         }
 
@@ -987,7 +987,7 @@ namespace Jalrizo.Esc.Eventing
                         .ToList();
                     foreach (var e in result)
                     {
-                        eventItem.UpdateOrderStatu(e.OrderCode, e.OrderTitle, e.OrderStatu);
+                        eventItem.UpdateOrderStatus(e.OrderCode, e.OrderTitle, e.OrderStatu);
                     }
 
 
@@ -1094,7 +1094,7 @@ namespace Jalrizo.Esc.Eventing
                 eventItem.SetStatus(EventStatus.DelayProcess);
                 await _eventItemRepository.UpdateAsync(eventItem);
 
-                await CreateRecoredAsync(eventItem.Code, "【" + CurrentUser.UserName + "】推迟了事件", "",
+                await CreateRecordAsync(eventItem.Code, "【" + CurrentUser.UserName + "】推迟了事件", "",
                     CurrentUser.GetId(), EventRecordMessageType.Event, todoItem.Id.ToString());
             }
         }

@@ -15,9 +15,9 @@ namespace Jalrizo.Esc.Eventing
     [Authorize]
     public class EventItemSubscribeAppService : EscAppService, IEventItemSubscribeAppService
     {
-        private readonly IEventItemSubscribelLabelRepository _eventItemSubscribeLabelRepository;
+        private readonly IEventItemSubscribeLabelRepository _eventItemSubscribeLabelRepository;
 
-        public EventItemSubscribeAppService(IEventItemSubscribelLabelRepository eventItemSubscribeLabelRepository)
+        public EventItemSubscribeAppService(IEventItemSubscribeLabelRepository eventItemSubscribeLabelRepository)
         {
             _eventItemSubscribeLabelRepository = eventItemSubscribeLabelRepository;
         }
@@ -69,7 +69,7 @@ namespace Jalrizo.Esc.Eventing
             {
                 throw new AbpAuthorizationException();
             }
-            m.SetLableName(labelName);
+            m.SetLabelName(labelName);
             m = await _eventItemSubscribeLabelRepository.UpdateAsync(m);
             return Map(m);
         }

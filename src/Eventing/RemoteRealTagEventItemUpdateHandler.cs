@@ -31,6 +31,6 @@ public class RemoteRealTagEventItemUpdateHandler : IRealTagEventItemUpdateHandle
             return;
         }
         // The value read here is discarded, and nothing is written back to the incident.
-        eventItem.GetExtraPropertityValue("TagName",JsonSerializer);
+        eventItem.GetExtraPropertyValue("TagName",JsonSerializer);
     }
 }

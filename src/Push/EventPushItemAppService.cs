@@ -10,21 +10,21 @@ using Volo.Abp.Domain.Repositories;
 namespace Jalrizo.Esc.Push;
 
 /// <summary>
-/// Manages push targets. Repository2 holds push records and is used only to block deleting targets
-/// that are already in use. Callers must be authenticated.
+/// Manages push targets. EventPushRecordRepository holds push records and is used only to block
+/// deleting targets that are already in use. Callers must be authenticated.
 /// </summary>
 [Authorize]
 public class EventPushItemAppService : EscAppService, IEventPushItemAppService
 {
     protected IEventPushItemRepository Repository { get; set; }
     
-    protected IEventPushRecordRepository Repository2 { get; set; }
+    protected IEventPushRecordRepository EventPushRecordRepository { get; set; }
 
     public EventPushItemAppService(IEventPushItemRepository eventPushItemRepository,
         IEventPushRecordRepository eventPushRecordRepository)
     {
         Repository = eventPushItemRepository;
-        Repository2 = eventPushRecordRepository;
+        EventPushRecordRepository = eventPushRecordRepository;
     }
 
     [Authorize(EscPermissions.EventPushItem.Creation)]
@@ -59,7 +59,7 @@ public class EventPushItemAppService : EscAppService, IEventPushItemAppService
     [Authorize(EscPermissions.EventPushItem.Delete)]
     public async Task DeleteAsync(Guid id)
     {
-        if (await Repository2.UsedWithItemAsync(id)==false)
+        if (await EventPushRecordRepository.UsedWithItemAsync(id)==false)
         {
             await Repository.DeleteAsync(id);
         }

@@ -122,19 +122,19 @@ public class EventItem : AuditedAggregateRoot<Guid>, IMultiTenant
             OrganizationUnits.Add(new EventItemOrganizationUnit(Id, organizationUnitId));
     }
 
-    public void UpdateOrderStatu(string orderCode, string orderTitle, string statu)
+    public void UpdateOrderStatus(string orderCode, string orderTitle, string status)
     {
         var order = Orders.FirstOrDefault(x => x.OrderCode == orderCode);
         if (order == null)
         {
-            Orders.Add(new EventItemOrder(Id, orderCode, orderTitle, statu));
+            Orders.Add(new EventItemOrder(Id, orderCode, orderTitle, status));
             return;
         }
         order.OrderTitle = orderTitle;
-        order.Statu = statu;
+        order.Statu = status;
     }
 
-    public string GetExtraPropertityValue(string name, IJsonSerializer jsonSerializer) =>
+    public string GetExtraPropertyValue(string name, IJsonSerializer jsonSerializer) =>
         ExtraProperties.TryGetValue(name, out var value) ? value switch
         {
             null => null,

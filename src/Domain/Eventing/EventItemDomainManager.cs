@@ -84,7 +84,7 @@ public class EventItemManager(IEventItemRepository repository, IEventCodeGenerat
     public async Task CreateOrderAsync(string eventCode, string orderCode, string orderTitle)
     {
         var entity = await GetByCodeAsync(eventCode);
-        entity.UpdateOrderStatu(orderCode, orderTitle, null);
+        entity.UpdateOrderStatus(orderCode, orderTitle, null);
         await repository.UpdateAsync(entity);
     }
 

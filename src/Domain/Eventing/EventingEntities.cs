@@ -13,14 +13,14 @@ public class EventItemSubscribeLabel : CreationAuditedAggregateRoot<Guid>, IMult
     {
     }
 
-    public EventItemSubscribeLabel(Guid id, string lableName, Guid userId, Guid? tenantId) : base(id)
+    public EventItemSubscribeLabel(Guid id, string labelName, Guid userId, Guid? tenantId) : base(id)
     {
-        LableName = lableName;
+        LableName = labelName;
         UserId = userId;
         TenantId = tenantId;
     }
 
-    public void SetLableName(string lableName) => LableName = lableName;
+    public void SetLabelName(string labelName) => LableName = labelName;
 }
 
 public class EventItemTodo : CreationAuditedAggregateRoot<Guid>

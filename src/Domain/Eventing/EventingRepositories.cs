@@ -42,7 +42,7 @@ public interface IDeviceEventItemRepository
     Task<long> GetDeviceCountAsync(string filter);
 }
 
-public interface IEventItemSubscribelLabelRepository : IRepository<EventItemSubscribeLabel, Guid>
+public interface IEventItemSubscribeLabelRepository : IRepository<EventItemSubscribeLabel, Guid>
 {
     Task<List<EventItemSubscribeLabel>> GetListAsync(Guid userId);
 
