@@ -208,8 +208,8 @@ namespace Jalrizo.Esc.Eventing
         /// <returns></returns>
         private async Task<bool> CheckEventIdentityAsync(string identity)
         {
-            var caachedData = await EventItemNames.GetAsync(identity);
-            if (caachedData != null)
+            var cachedData = await EventItemNames.GetAsync(identity);
+            if (cachedData != null)
             {
                 return false;
             }
@@ -251,22 +251,22 @@ namespace Jalrizo.Esc.Eventing
                 #region 设备巡检事件
                 if (input.DeviceInspectItemResults != null)
                 {
-                    EventItemDto x = null;
-                    foreach (var ee in input.DeviceInspectItemResults)
+                    EventItemDto lastEvent = null;
+                    foreach (var itemResult in input.DeviceInspectItemResults)
                     {
-                        var ti = input.Clone();
-                        ti.Title = ti.Title + "【" + ee.InspectItemName + "】";
-                        ti.Description = $"【{ee.DeviceName}】【{ee.InspectItemName}】巡检结果异常。当前结果：{ee.Result}";
-                        var e = await CreateEventAsync(ti, GuidGenerator.Create(),es);
+                        var itemInput = input.Clone();
+                        itemInput.Title = itemInput.Title + "【" + itemResult.InspectItemName + "】";
+                        itemInput.Description = $"【{itemResult.DeviceName}】【{itemResult.InspectItemName}】巡检结果异常。当前结果：{itemResult.Result}";
+                        var itemEvent = await CreateEventAsync(itemInput, GuidGenerator.Create(),es);
                         DeviceInspectItemEventItem di = new DeviceInspectItemEventItem(GuidGenerator.Create(),
-                            e.Id, ee.DeviceId, ee.DeviceName, ee.InspectItemId, ee.InspectItemName, ee.Result, ee.ImportanceLevel,
-                            e.TenantId);
+                            itemEvent.Id, itemResult.DeviceId, itemResult.DeviceName, itemResult.InspectItemId, itemResult.InspectItemName, itemResult.Result, itemResult.ImportanceLevel,
+                            itemEvent.TenantId);
                         await _deviceInspectItemEventItems.InsertAsync(di);
 
-                        x = e;
+                        lastEvent = itemEvent;
                     }
 
-                    return x;
+                    return lastEvent;
                 }
                 #endregion
 
@@ -314,9 +314,9 @@ namespace Jalrizo.Esc.Eventing
                     {
                         if (item.Key.ToLower() == "DeviceId".ToLower())
                         {
-                            var DeviceId = Guid.Parse(item.Value.Value);
-                            var device = await _deviceAppService.GetAsync(DeviceId);
-                            eventItem.SetDeviceId(DeviceId);
+                            var deviceId = Guid.Parse(item.Value.Value);
+                            var device = await _deviceAppService.GetAsync(deviceId);
+                            eventItem.SetDeviceId(deviceId);
                             eventItem.SetDeviceName(device.Name);
                             eventItem.SetProperty("deviceInfo", new DeviceInfo
                             {
@@ -397,8 +397,8 @@ namespace Jalrizo.Esc.Eventing
         [Authorize]
         public async Task<EventItemDto> GetAsync(Guid id)
         {
-            var x = await _eventItemManager.FindByIdAsync(id, true);
-            return await MapToOutPutAsync(x);
+            var eventItem = await _eventItemManager.FindByIdAsync(id, true);
+            return await MapToOutPutAsync(eventItem);
         }
 
         /// <summary>
@@ -555,9 +555,9 @@ namespace Jalrizo.Esc.Eventing
             {
                 if (input.IncludeChildOrgs == true)
                 {
-                    foreach (var items in input.OrganizationUnitIds.Distinct())
+                    foreach (var organizationUnitId in input.OrganizationUnitIds.Distinct())
                     {
-                        var subs = await _hdOrganizationUnitLookupAppService.GetListAllAsync(items);
+                        var subs = await _hdOrganizationUnitLookupAppService.GetListAllAsync(organizationUnitId);
                         organizationUnitIds.AddRange(subs.Items.Select(x => x.Id).ToList());
                     }
                 }
@@ -580,19 +580,19 @@ namespace Jalrizo.Esc.Eventing
             var lab = await _eventLabelManager.GetListByNamesAsync(labels.ToArray());
             labelIds = lab.Select(t => t.Id).ToList();
 
-            var levelies = input.Severities.ToList();
+            var levels = input.Severities.ToList();
             if (input.Severity != null)
             {
-                levelies.Add(input.Severity.Value);
+                levels.Add(input.Severity.Value);
             }
-            levelies = levelies.Distinct().ToList();
+            levels = levels.Distinct().ToList();
 
             var data = await _eventItemRepository.GetListAsync(input.Filter,
                 begin, end, creator, dutyUserId, copyToUserId, watchUserId, input.DeviceId, input.IsDeferred, statuses, organizationUnitIds,
-                eventSourceIds, levelies, labelIds, true, input.Sorting, input.SkipCount, input.MaxResultCount);
+                eventSourceIds, levels, labelIds, true, input.Sorting, input.SkipCount, input.MaxResultCount);
             var count = await _eventItemRepository.GetCountAsync(input.Filter,
                 begin, end, creator, dutyUserId, copyToUserId, watchUserId, input.DeviceId, input.IsDeferred, statuses, organizationUnitIds,
-                eventSourceIds, levelies, labelIds);
+                eventSourceIds, levels, labelIds);
             var ggg = await _hdOrganizationUnitLookupAppService.GetListAllAsync();
             result.Items = await MapToOutPutsAsync(data.ToList(), ggg.Items.ToList());
             result.TotalCount = count;
@@ -679,9 +679,9 @@ namespace Jalrizo.Esc.Eventing
             {
                 if (input.IncludeChildOrgs == true)
                 {
-                    foreach (var items in input.OrganizationUnitIds.Distinct())
+                    foreach (var organizationUnitId in input.OrganizationUnitIds.Distinct())
                     {
-                        var subs = await _hdOrganizationUnitLookupAppService.GetListAllAsync(items);
+                        var subs = await _hdOrganizationUnitLookupAppService.GetListAllAsync(organizationUnitId);
                         organizationUnitIds.AddRange(subs.Items.Select(x => x.Id).ToList());
                     }
                 }
@@ -702,16 +702,16 @@ namespace Jalrizo.Esc.Eventing
             }
             labelIds = (await _eventLabelManager.GetListByNamesAsync(labels.ToArray())).Select(t => t.Id).ToList();
 
-            var levelies = input.Severities.ToList();
+            var levels = input.Severities.ToList();
             if (input.Severity != null)
             {
-                levelies.Add(input.Severity.Value);
+                levels.Add(input.Severity.Value);
             }
-            levelies = levelies.Distinct().ToList();
+            levels = levels.Distinct().ToList();
 
             return await _eventItemRepository.GetCountAsync(input.Filter,
                 begin, end, creator, dutyUserId, copyToUserId, watchUserId, input.DeviceId, input.IsDeferred, statuses, organizationUnitIds,
-                eventSourceIds, levelies, labelIds);
+                eventSourceIds, levels, labelIds);
         }
 
         /// <summary>
@@ -766,8 +766,8 @@ namespace Jalrizo.Esc.Eventing
         [Authorize]
         public async Task<EventItemDto> FindByCodeAsync(string eventCode)
         {
-            var x = await _eventItemRepository.FindAsync(eventCode);
-            return await MapToOutPutAsync(x);
+            var eventItem = await _eventItemRepository.FindAsync(eventCode);
+            return await MapToOutPutAsync(eventItem);
         }
 
         /// <summary>
@@ -824,12 +824,12 @@ namespace Jalrizo.Esc.Eventing
         [Authorize]
         public async Task WatchingEventAsync(string code)
         {
-            var EI = await _eventItemManager.FindAsync(code) ?? throw new JalrizoUserFriendlyException(ErrorDescriber.EventNotExist);
+            var eventItem = await _eventItemManager.FindAsync(code) ?? throw new JalrizoUserFriendlyException(ErrorDescriber.EventNotExist);
 
-            EI.WatchEvent(CurrentUser.Id.Value);
-            await _eventItemManager.UpdateAsync(EI);
+            eventItem.WatchEvent(CurrentUser.Id.Value);
+            await _eventItemManager.UpdateAsync(eventItem);
 
-            await CreateRecordAsync(code, $"【{CurrentUser.UserName}】关注了事件【`{EI.Code}`】！", "", CurrentUser.GetId(), EventRecordMessageType.Watch, EI.Id.ToString());
+            await CreateRecordAsync(code, $"【{CurrentUser.UserName}】关注了事件【`{eventItem.Code}`】！", "", CurrentUser.GetId(), EventRecordMessageType.Watch, eventItem.Id.ToString());
         }
 
         /// <summary>
@@ -840,15 +840,15 @@ namespace Jalrizo.Esc.Eventing
         [Authorize]
         public async Task UnWatchingEventAsync(string code)
         {
-            var EI = await _eventItemManager.FindAsync(code);
-            if (EI == null)
+            var eventItem = await _eventItemManager.FindAsync(code);
+            if (eventItem == null)
             {
                 throw new JalrizoUserFriendlyException(ErrorDescriber.EventNotExist);
             }
-            EI.UnWatch(CurrentUser.Id.Value);
-            await _eventItemManager.UpdateAsync(EI);
+            eventItem.UnWatch(CurrentUser.Id.Value);
+            await _eventItemManager.UpdateAsync(eventItem);
 
-            await CreateRecordAsync(code, $"【{CurrentUser.UserName}】取消关注了事件【`{EI.Code}`】！", "", CurrentUser.GetId(), EventRecordMessageType.Watch, EI.Id.ToString());
+            await CreateRecordAsync(code, $"【{CurrentUser.UserName}】取消关注了事件【`{eventItem.Code}`】！", "", CurrentUser.GetId(), EventRecordMessageType.Watch, eventItem.Id.ToString());
         }
 
         /// <summary>
@@ -860,10 +860,10 @@ namespace Jalrizo.Esc.Eventing
         {
             var eventItem = await _eventItemRepository.FindAsync(eventCode) ??
                             throw new JalrizoUserFriendlyException(ErrorDescriber.EventNotExist);
-            var user = CurrentUser.Id.Value;
+            var userId = CurrentUser.Id.Value;
             string messageType = ((byte)EventRecordMessageType.Review).ToString();
             var log = await _replyRepository.FirstOrDefaultAsync(x => x.PostId == eventItem.Id &&
-                                                                      x.UserId == user &&
+                                                                      x.UserId == userId &&
                                                                       x.BusinessType == "Esc.Replying" &&
                                                                       x.MessageType == messageType);
             if (log == null)
@@ -875,7 +875,7 @@ namespace Jalrizo.Esc.Eventing
                     Text = "查看了该事件",
                     RepliedId = null,
                     Files = new List<string>(),
-                    UserId = user,
+                    UserId = userId,
                     MessageType = messageType,
                     SysDesc = null,
                     ExtraProperties = new Dictionary<string, string>()
@@ -981,8 +981,8 @@ namespace Jalrizo.Esc.Eventing
                 var url = await SettingProvider.GetOrNullAsync("Esc.OrderCallbackUrl");
                 if (!url.IsNullOrEmpty())
                 {
-                    var sss = await _eventingRemoteService.UpdateOrderAsync(url, eventItem.Id);
-                    result = sss.Select(x => new EventItemOrderDto
+                    var orders = await _eventingRemoteService.UpdateOrderAsync(url, eventItem.Id);
+                    result = orders.Select(x => new EventItemOrderDto
                         { EventCode = code, OrderCode = x.OrderCode, OrderTitle = x.OrderTitle, OrderStatu = x.OrderStatu })
                         .ToList();
                     foreach (var e in result)
@@ -1177,9 +1177,9 @@ namespace Jalrizo.Esc.Eventing
             {
                 if (input.IncludeChildOrgs == true)
                 {
-                    foreach (var items in input.OrganizationUnitIds.Distinct())
+                    foreach (var organizationUnitId in input.OrganizationUnitIds.Distinct())
                     {
-                        var subs = await _hdOrganizationUnitLookupAppService.GetListAllAsync(items);
+                        var subs = await _hdOrganizationUnitLookupAppService.GetListAllAsync(organizationUnitId);
                         organizationUnitIds.AddRange(subs.Items.Select(x => x.Id).ToList());
                     }
                 }
@@ -1202,19 +1202,19 @@ namespace Jalrizo.Esc.Eventing
             var lab = await _eventLabelManager.GetListByNamesAsync(labels.ToArray());
             labelIds = lab.Select(t => t.Id).ToList();
 
-            var levelies = input.Severities.ToList();
+            var levels = input.Severities.ToList();
             if (input.Severity != null)
             {
-                levelies.Add(input.Severity.Value);
+                levels.Add(input.Severity.Value);
             }
-            levelies = levelies.Distinct().ToList();
+            levels = levels.Distinct().ToList();
 
             var data = await _eventItemRepository.GetListWithDeviceAsync(input.Filter,
                 begin, end, creator, dutyUserId, copyToUserId, watchUserId, input.DeviceId, input.IsDeferred, statuses, organizationUnitIds,
-                eventSourceIds, levelies, labelIds, true, input.Sorting, input.SkipCount, input.MaxResultCount);
+                eventSourceIds, levels, labelIds, true, input.Sorting, input.SkipCount, input.MaxResultCount);
             var count = await _eventItemRepository.GetCountWithDeviceAsync(input.Filter,
                 begin, end, creator, dutyUserId, copyToUserId, watchUserId, input.DeviceId, input.IsDeferred, statuses, organizationUnitIds,
-                eventSourceIds, levelies, labelIds);
+                eventSourceIds, levels, labelIds);
 
             var results = new List<DeviceEventOutput>();
             foreach (var et in data)
@@ -1253,21 +1253,21 @@ namespace Jalrizo.Esc.Eventing
         [Authorize]
         public async Task UpdateEventLabelsAsync(UpdateEventLabelsInput input)
         {
-            var _event_ = await _eventItemRepository.GetAsync(input.EventId);
-            await _eventItemRepository.EnsureCollectionLoadedAsync(_event_, x => x.Labels);
+            var eventItem = await _eventItemRepository.GetAsync(input.EventId);
+            await _eventItemRepository.EnsureCollectionLoadedAsync(eventItem, x => x.Labels);
             foreach (var item in input.Labels)
             {
-                var _label_ = await _eventLabelManager.CreateIfNotExistAsync(item);
+                var label = await _eventLabelManager.CreateIfNotExistAsync(item);
                 if (input.Action == UpdateEventLabelsActions.Add)
                 {
                     //添加
-                    _event_.AddLabel(_label_);
+                    eventItem.AddLabel(label);
                 }
                 if (input.Action == UpdateEventLabelsActions.Delete)
                 {
-                    _event_.RemoveLabel(_label_.Id);
+                    eventItem.RemoveLabel(label.Id);
                 }
-                await _eventItemRepository.UpdateAsync(_event_, true);
+                await _eventItemRepository.UpdateAsync(eventItem, true);
             }
         }
 
@@ -1296,11 +1296,11 @@ namespace Jalrizo.Esc.Eventing
         /// <returns></returns>
         public async Task<ListResultDto<EventItemAuditRecordDto>> GetAuditRecordListAsync(GetAuditRecordsRequestDto input)
         {
-            var tems = await AsyncExecuter.ToListAsync((await _eventItemAuditRecordRepository.GetQueryableAsync()).Where(x => x.EventItemId == input.EventItemId)
+            var records = await AsyncExecuter.ToListAsync((await _eventItemAuditRecordRepository.GetQueryableAsync()).Where(x => x.EventItemId == input.EventItemId)
                 .WhereIf(!input.CurrentAuditInstanceId.IsNullOrWhiteSpace(), x => x.AuditInstanceId == input.CurrentAuditInstanceId)
                 .OrderBy(x => x.AuditDate));
 
-            return new ListResultDto<EventItemAuditRecordDto>(ObjectMapper.Map<List<EventItemAuditRecord>, List<EventItemAuditRecordDto>>(tems));
+            return new ListResultDto<EventItemAuditRecordDto>(ObjectMapper.Map<List<EventItemAuditRecord>, List<EventItemAuditRecordDto>>(records));
         }
     }
 }

@@ -24,13 +24,13 @@ namespace Jalrizo.Esc.Eventing
             this._hdOrganizationUnitLookupAppService = hdOrganizationUnitLookupAppService;
             this.ObjectMapper = objectMapper;
         }
-        public EventItemDto MapToDto(EventItem E)
+        public EventItemDto MapToDto(EventItem eventItem)
         {
-            if (E == null)
+            if (eventItem == null)
             {
                 return null;
             }
-            var dto = ObjectMapper.Map<EventItem, EventItemDto>(E);
+            var dto = ObjectMapper.Map<EventItem, EventItemDto>(eventItem);
                 try
                 {
                     var orgUnits = AsyncHelper.RunSync(() => this._hdOrganizationUnitLookupAppService.GetListAllAsync());
@@ -41,16 +41,16 @@ namespace Jalrizo.Esc.Eventing
                 {
                 }
 
-                dto.Labels = E.Labels.Select(x => x.Label.Text).ToList();
-                dto.FileTokens = E.Attachments.Select(x => x.FileToken).ToList();
+                dto.Labels = eventItem.Labels.Select(x => x.Label.Text).ToList();
+                dto.FileTokens = eventItem.Attachments.Select(x => x.FileToken).ToList();
                 dto.StatusDisplay = System.Enum.GetName(typeof(EventStatus), dto.Status);
-                if (E.ItemWatches.Any())
+                if (eventItem.ItemWatches.Any())
                 {
-                    dto.WatchingUsers = E.ItemWatches.Select(x => x.UserId).ToList();
+                    dto.WatchingUsers = eventItem.ItemWatches.Select(x => x.UserId).ToList();
                 }
-                if (E.Orders.Any())
+                if (eventItem.Orders.Any())
                 {
-                    dto.Orders = E.Orders.Select(x => new EventOrderDto()
+                    dto.Orders = eventItem.Orders.Select(x => new EventOrderDto()
                     {
                         OrderCode = x.OrderCode,
                         OrderTitle = x.OrderTitle,
@@ -58,9 +58,9 @@ namespace Jalrizo.Esc.Eventing
                     }).ToList();
 
                 }
-                if (E.Merges.Any())
+                if (eventItem.Merges.Any())
                 {
-                    dto.Children = E.Merges.Select(x => MapToDto(x.Child)).ToList();
+                    dto.Children = eventItem.Merges.Select(x => MapToDto(x.Child)).ToList();
                 }
             return dto;
         }

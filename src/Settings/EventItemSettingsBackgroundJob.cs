@@ -64,7 +64,7 @@ public class EventItemSettingsBackgroundJob : AsyncBackgroundJob<EventItemSettin
                 // rules below still run for an ignored event.
                 await AutoIgnoreSetting(eventItem, settings);
                 
-                await AuthPushSetting(eventItem, settings);
+                await AutoPushSetting(eventItem, settings);
 
                 await OrganizationUnitVisibleSetting(eventItem, settings);
             }
@@ -118,7 +118,7 @@ public class EventItemSettingsBackgroundJob : AsyncBackgroundJob<EventItemSettin
     /// SeverityAutoPushEventItems has the format "levels:targetId|levels:targetId". For example,
     /// "1,2:&lt;guid&gt;|3:&lt;guid&gt;" pushes a level-2 event to the first target only.
     /// </summary>
-    private async Task AuthPushSetting(EventItem eventItem, EscSettingsDto settings)
+    private async Task AutoPushSetting(EventItem eventItem, EscSettingsDto settings)
     {
         if (!string.IsNullOrWhiteSpace(settings.SeverityAutoPushEventItems))
         {
@@ -134,14 +134,14 @@ public class EventItemSettingsBackgroundJob : AsyncBackgroundJob<EventItemSettin
                     // Segments without ':' are skipped silently.
                     if (autoPushEventItem.Contains(":"))
                     {
-                        var levalAndItem = autoPushEventItem.Split(':');
-                        var leval =
-                            levalAndItem[0].Split(',').Select(x => int.Parse(x))
+                        var levelsAndItem = autoPushEventItem.Split(':');
+                        var levels =
+                            levelsAndItem[0].Split(',').Select(x => int.Parse(x))
                                 .ToList();
 
-                        if (leval.Contains(eventItem.SeverityLevel))
+                        if (levels.Contains(eventItem.SeverityLevel))
                         {
-                            pushItems.Add(Guid.Parse(levalAndItem[1]));
+                            pushItems.Add(Guid.Parse(levelsAndItem[1]));
                         }
                     }
                 }
@@ -195,14 +195,14 @@ public class EventItemSettingsBackgroundJob : AsyncBackgroundJob<EventItemSettin
                 {
                     if (severityOrganizationUnit.Contains(":"))
                     {
-                        var levalAndItem = severityOrganizationUnit.Split(':');
-                        var leval =
-                            levalAndItem[0].Split(',').Select(x => int.Parse(x))
+                        var levelsAndItem = severityOrganizationUnit.Split(':');
+                        var levels =
+                            levelsAndItem[0].Split(',').Select(x => int.Parse(x))
                                 .ToList();
 
-                        if (leval.Contains(eventItem.SeverityLevel))
+                        if (levels.Contains(eventItem.SeverityLevel))
                         {
-                            organizationUnitIds.Add(Guid.Parse(levalAndItem[1]));
+                            organizationUnitIds.Add(Guid.Parse(levelsAndItem[1]));
                         }
                     }
                 }

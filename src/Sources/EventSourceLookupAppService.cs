@@ -36,13 +36,13 @@ public class EventSourceLookupAppService : EscAppService, IEventSourceLookupAppS
     [Authorize]
     public async Task<string> GetTokenByNameAsync(string name)
     {
-        var dto = await _eventSourceRepository.FindByDisplayAsync(name);
-        return dto?.Key;
+        var entity = await _eventSourceRepository.FindByDisplayAsync(name);
+        return entity?.Key;
     }
     [UnitOfWork]
     public async Task<EventSourceDto> GetWithKeyAsync(string key)
     {
-        var dto = await _eventSourceManager.FindByKeyAsync(key);
-        return ObjectMapper.Map<EventSource, EventSourceDto>(dto);
+        var entity = await _eventSourceManager.FindByKeyAsync(key);
+        return ObjectMapper.Map<EventSource, EventSourceDto>(entity);
     }
 }

@@ -24,13 +24,13 @@ public class EventSourceOnlineStateWorker : AsyncPeriodicBackgroundWorkerBase
     protected override async Task DoWorkAsync(
         PeriodicBackgroundWorkerContext workerContext)
     {
-        var _eventSourceRepository = workerContext.ServiceProvider.GetRequiredService<IEventSourceRepository>();
+        var eventSourceRepository = workerContext.ServiceProvider.GetRequiredService<IEventSourceRepository>();
 
-        var onlineEntities = await _eventSourceRepository.GetOnlinesAsync();
+        var onlineEntities = await eventSourceRepository.GetOnlinesAsync();
         foreach (var entity in onlineEntities)
         {
             entity.Online = false;
-            await _eventSourceRepository.UpdateAsync(entity, true);
+            await eventSourceRepository.UpdateAsync(entity, true);
         }
     }
 }

@@ -98,10 +98,10 @@ public class EventStandardAppService : EscAppService,
     [Authorize("Esc.EventStandard.Edit")]
     public async Task<EventStandardDto> UpdateAsync(Guid id, EventStandardDto input)
     {
-        var org = await Repository.GetAsync(id);
-        org.Description = input.Description;
-        org.TimeLimit = input.TimeLimit;
-        await _eventStandardManager.UpdateAsync(org);
+        var entity = await Repository.GetAsync(id);
+        entity.Description = input.Description;
+        entity.TimeLimit = input.TimeLimit;
+        await _eventStandardManager.UpdateAsync(entity);
         return input;
     }
 }

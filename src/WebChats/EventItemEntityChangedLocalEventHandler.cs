@@ -23,10 +23,10 @@ public class EventItemEntityChangedLocalEventHandler:
     {
         var eventItem = eventData.Entity;
         // OrganizationUnits is read without a null check here, unlike the update handler.
-        var organizationUnites = eventItem.OrganizationUnits.Select(x => x.OrganizationUnitId).ToList();
+        var organizationUnits = eventItem.OrganizationUnits.Select(x => x.OrganizationUnitId).ToList();
         // The duty unit is appended after the related units, so it can appear twice.
-        organizationUnites.Add(eventItem.DutyOrganizationUnitId);
-        await EnqueueChannelJobAsync(eventItem, organizationUnites);
+        organizationUnits.Add(eventItem.DutyOrganizationUnitId);
+        await EnqueueChannelJobAsync(eventItem, organizationUnits);
         await _backgroundJobManager.EnqueueAsync(new EventItemSettingsBackgroundJobArgs { EventItemId = eventItem.Id, TenantId = eventItem.TenantId });
     }
 
@@ -36,9 +36,9 @@ public class EventItemEntityChangedLocalEventHandler:
         // Nothing is gathered when the event has no related units, even if a duty unit is set.
         if (eventItem.OrganizationUnits != null && eventItem.OrganizationUnits.Any())
         {
-            var organizationUnites = eventItem.OrganizationUnits.Select(x => x.OrganizationUnitId).ToList();
-            organizationUnites.Add(eventItem.DutyOrganizationUnitId);
-            await EnqueueChannelJobAsync(eventItem, organizationUnites);
+            var organizationUnits = eventItem.OrganizationUnits.Select(x => x.OrganizationUnitId).ToList();
+            organizationUnits.Add(eventItem.DutyOrganizationUnitId);
+            await EnqueueChannelJobAsync(eventItem, organizationUnits);
         }
     }
 
