@@ -128,8 +128,7 @@ namespace Jalrizo.Esc.Eventing
         {
             if (organizationUnits == null)
             {
-                var ggg = await _hdOrganizationUnitLookupAppService.GetListAllAsync();
-                organizationUnits = ggg.Items.ToList();
+                organizationUnits = (await _hdOrganizationUnitLookupAppService.GetListAllAsync()).Items.ToList();
             }
 
             dto.DutyOrganizationUnit = organizationUnits.FirstOrDefault(x => x.Id == dto.DutyOrganizationUnitId)?.FullDisplayName;
@@ -371,7 +370,7 @@ namespace Jalrizo.Esc.Eventing
 
             await _distributedEventBus.PublishAsync(eventEto);
 
-            await EventItemNames.SetAsync((input.EventIdentity), new EventItemName { Title = input.EventIdentity }, new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(5) });
+            await EventItemNames.SetAsync(input.EventIdentity, new EventItemName { Title = input.EventIdentity }, new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(5) });
             await uow.SaveChangesAsync();
 
             if (input.DeviceResult != null)
@@ -593,8 +592,7 @@ namespace Jalrizo.Esc.Eventing
             var count = await _eventItemRepository.GetCountAsync(input.Filter,
                 begin, end, creator, dutyUserId, copyToUserId, watchUserId, input.DeviceId, input.IsDeferred, statuses, organizationUnitIds,
                 eventSourceIds, levels, labelIds);
-            var ggg = await _hdOrganizationUnitLookupAppService.GetListAllAsync();
-            result.Items = await MapToOutPutsAsync(data.ToList(), ggg.Items.ToList());
+            result.Items = await MapToOutPutsAsync(data.ToList(), (await _hdOrganizationUnitLookupAppService.GetListAllAsync()).Items.ToList());
             result.TotalCount = count;
 
             //缓存结果

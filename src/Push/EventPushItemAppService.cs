@@ -44,10 +44,8 @@ public class EventPushItemAppService : EscAppService, IEventPushItemAppService
             throw new JalrizoUserFriendlyException(ErrorDescriber.EventPushItemExist);
         }
 
-        var tmp =
-            new EventPushItem(GuidGenerator.Create(), input.Name, input.Domain, input.Api, input.ApiKey, CurrentTenant.Id);
         var result =
-            await Repository.InsertAsync(tmp, true);
+            await Repository.InsertAsync(new EventPushItem(GuidGenerator.Create(), input.Name, input.Domain, input.Api, input.ApiKey, CurrentTenant.Id), true);
 
         return ObjectMapper.Map<EventPushItem, EventPushItemDto>(result);
     }
@@ -67,9 +65,7 @@ public class EventPushItemAppService : EscAppService, IEventPushItemAppService
 
     public async Task<EventPushItemDto> GetAsync(Guid id)
     {
-        var tmp =
-            await Repository.GetAsync(id);
-        return ObjectMapper.Map<EventPushItem, EventPushItemDto>(tmp);
+        return ObjectMapper.Map<EventPushItem, EventPushItemDto>(await Repository.GetAsync(id));
     }
 
     public async Task<PagedResultDto<EventPushItemDto>> GetListAsync(GetEventPushItemInput input)
@@ -99,8 +95,6 @@ public class EventPushItemAppService : EscAppService, IEventPushItemAppService
     /// </summary>
     public async Task<EventPushItemDto> FindByNameAsync(string name)
     {
-        var tmp =
-            await Repository.FindAsync(name);
-        return ObjectMapper.Map<EventPushItem, EventPushItemDto>(tmp);
+        return ObjectMapper.Map<EventPushItem, EventPushItemDto>(await Repository.FindAsync(name));
     }
 }

@@ -158,7 +158,7 @@ public class EventItemSettingsBackgroundJob : AsyncBackgroundJob<EventItemSettin
                     && (new[] { "1", "2", "3" }).Contains(settings.AutoPushAfterPushStateChange))
                 {
                     var pushState =
-                        (EventStatus)Enum.Parse(typeof(EventStatus), settings.AutoPushAfterPushStateChange);
+                        Enum.Parse<EventStatus>(settings.AutoPushAfterPushStateChange);
                     eventItem.SetStatus(pushState);
                     // A Closed status also runs the close service before the event is saved.
                     if (pushState == EventStatus.Closed)
