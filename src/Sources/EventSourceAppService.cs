@@ -10,7 +10,6 @@ using AutoMapper;
 using DataPipeline.Application.Contracts.OrgaizationUnits;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Guids;
-using AutoMapper;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
@@ -18,13 +17,7 @@ using Volo.Abp.AutoMapper;
 using Volo.Abp;
 using Volo.Abp.Threading;
 using Volo.Abp.Uow;
-#pragma warning disable CS8601
-#pragma warning disable CS8618
-#pragma warning disable CS8625
-#pragma warning disable CS8600
-#pragma warning disable CS8632
 
-#nullable disable
 namespace Jalrizo.Esc.Sources;
 /// <summary>
 /// 事件来源渠道

@@ -9,17 +9,9 @@ using DataPipeline.Application.Contracts.OrgaizationUnits;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Guids;
 using Volo.Abp.Application.Services;
-using AutoMapper;
 using Volo.Abp.Caching;
 using Volo.Abp.Uow;
 
-#pragma warning disable CS8601
-#pragma warning disable CS8618
-#pragma warning disable CS8625
-#pragma warning disable CS8600
-#pragma warning disable CS8632
-
-#nullable disable
 namespace Jalrizo.Esc.Sources;
 
 public class EventSourceLookupAppService : EscAppService, IEventSourceLookupAppService

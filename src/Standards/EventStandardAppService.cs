@@ -8,19 +8,11 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using AutoMapper;
-using AutoMapper;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.AutoMapper;
-using Volo.Abp.Application.Dtos;
 using Volo.Abp;
-#pragma warning disable CS8601
-#pragma warning disable CS8618
-#pragma warning disable CS8625
-#pragma warning disable CS8600
-#pragma warning disable CS8632
 
-#nullable disable
 namespace Jalrizo.Esc.Standards;
 
 public class EventStandardAppService : EscAppService,

@@ -15,23 +15,14 @@ using Volo.Abp.AutoMapper;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.EventBus;
 using Volo.Abp.EventBus.Distributed;
-using Jalrizo.Esc.Eventing;
 using Jalrizo.Esc.Eventing.ETOs;
 
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.Extensions.Logging;
 using Volo.Abp.Users;
 using Volo.Abp.Uow;
 
 using DataPipeline.Application.Contracts.OrgaizationUnits;
 using Volo.Abp.Guids;
-#pragma warning disable CS8601
-#pragma warning disable CS8618
-#pragma warning disable CS8625
-#pragma warning disable CS8600
-#pragma warning disable CS8632
 
-#nullable disable
 namespace Jalrizo.Esc.Transfers;
 
 [Authorize]
