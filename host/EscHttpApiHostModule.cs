@@ -18,8 +18,8 @@ namespace Jalrizo.Esc;
 public class EscHttpApiHostModule : AbpModule
 {
     public override void ConfigureServices(ServiceConfigurationContext context) =>
-        context.Services.AddAuthentication(BearerUserHandler.Scheme)
-            .AddScheme<AuthenticationSchemeOptions, BearerUserHandler>(BearerUserHandler.Scheme, null);
+        context.Services.AddAuthentication(BearerUserHandler.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, BearerUserHandler>(BearerUserHandler.SchemeName, null);
 
     // Before any module starts its workers, so that they find the tables.
     public override void OnPreApplicationInitialization(ApplicationInitializationContext context)
@@ -33,20 +33,20 @@ public class EscHttpApiHostModule : AbpModule
 public class BearerUserHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder,
     IHdUserAppService users) : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
-    public const string Scheme = "Bearer";
+    public const string SchemeName = "Bearer";
 
     protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
     {
         var header = Request.Headers.Authorization.ToString();
-        if (!header.StartsWith(Scheme + " ") || !Guid.TryParse(header[(Scheme.Length + 1)..], out var id)
+        if (!header.StartsWith(SchemeName + " ") || !Guid.TryParse(header[(SchemeName.Length + 1)..], out var id)
             || await users.FindByIdAsync(id) is not { } user)
             return AuthenticateResult.NoResult();
         var identity = new ClaimsIdentity(
         [
             new Claim(ClaimTypes.NameIdentifier, user.Id.ToString()), new Claim(ClaimTypes.Name, user.UserName),
             new Claim(ClaimTypes.GivenName, user.Name ?? "")
-        ], Scheme);
-        return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), Scheme));
+        ], SchemeName);
+        return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), SchemeName));
     }
 }
 
