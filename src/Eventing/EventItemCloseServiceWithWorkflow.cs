@@ -38,7 +38,7 @@ namespace Jalrizo.Esc.Eventing
         {
             try
             {
-                var result = await _remoteProcessInstanceManager.StartProcessAsync(new Hd.AbpFlowable.ProcessInstances.Dtos.StartProcessInstanceDto
+                var result = await _remoteProcessInstanceManager.StartProcessAsync(new StartProcessInstanceDto
                 {
                     BusinessKey = entity.Id.ToString(),
                     Name = $"事件【{entity.Title}】审批",

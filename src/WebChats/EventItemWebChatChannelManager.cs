@@ -1,5 +1,8 @@
 using Microsoft.Extensions.Logging;
+using DataPipeline.Application.Contracts.OrgaizationUnits;
 using Hd.WebChat;
+using Hd.WebChat.Chat;
+using Hd.WebChat.Users;
 using Jalrizo.Esc.Eventing;
 using Volo.Abp.BackgroundJobs;
 using Volo.Abp.DependencyInjection;
@@ -13,13 +16,13 @@ public class EventItemWebChatChannelManager:
 {
     public ICurrentTenant CurrentTenant { get; set; }
 
-    protected Hd.WebChat.Chat.IChatChannelAppService ChatChannelAppService { get; }
-    protected DataPipeline.Application.Contracts.OrgaizationUnits.IHdOrganizationUnitLookupAppService OrganizationUnitLookupAppService { get; }
+    protected IChatChannelAppService ChatChannelAppService { get; }
+    protected IHdOrganizationUnitLookupAppService OrganizationUnitLookupAppService { get; }
     private readonly IEventItemManager _eventItemManager;
 
     public EventItemWebChatChannelManager(
-        Hd.WebChat.Chat.IChatChannelAppService chatChannelAppService, 
-        DataPipeline.Application.Contracts.OrgaizationUnits.IHdOrganizationUnitLookupAppService organizationUnitLookupAppService,
+        IChatChannelAppService chatChannelAppService, 
+        IHdOrganizationUnitLookupAppService organizationUnitLookupAppService,
         IEventItemManager eventItemManager)
     {
         ChatChannelAppService = chatChannelAppService;
@@ -44,12 +47,12 @@ public class EventItemWebChatChannelManager:
                     return;
                 }
 
-                var users = new List<DataPipeline.Application.Contracts.OrgaizationUnits.HdIdentityUserDto>();
+                var users = new List<HdIdentityUserDto>();
                 foreach (var organizationUnitId in args.OrganizationUnits)
                 {
                     // At most 999 members are fetched per unit. Members of larger units are left
                     // out.
-                    var members = await OrganizationUnitLookupAppService.GetMembersAsync(organizationUnitId, new DataPipeline.Application.Contracts.OrgaizationUnits.HdGetIdentityUsersInput
+                    var members = await OrganizationUnitLookupAppService.GetMembersAsync(organizationUnitId, new HdGetIdentityUsersInput
                     {
                         MaxResultCount = 999,
                     });
@@ -60,7 +63,7 @@ public class EventItemWebChatChannelManager:
                 // lets later runs join instead of creating again.
                 if (args.ChannelId.IsNullOrEmpty())
                 {
-                    var result = await ChatChannelAppService.CreateAsync(new Hd.WebChat.Chat.CreateChannelDto
+                    var result = await ChatChannelAppService.CreateAsync(new CreateChannelDto
                     {
                         Name = args.EventItemId.ToString(),
                         Description = "事件中心事件讨论组",
@@ -76,7 +79,7 @@ public class EventItemWebChatChannelManager:
                 {
                     // Guid.Parse throws on a malformed ChannelId, and that exception is caught
                     // below.
-                    await ChatChannelAppService.JoinAsync(Guid.Parse(args.ChannelId), new Hd.WebChat.Users.UserListDto
+                    await ChatChannelAppService.JoinAsync(Guid.Parse(args.ChannelId), new UserListDto
                     {
                         UserIds = users.Select(x => x.Id).Distinct().ToList(),
                     });
